@@ -1,0 +1,7 @@
+using Microsoft.UI.Xaml.Controls;
+
+namespace MELLEBEX.Pages;
+
+public sealed partial class ForgotPasswordPanel : UserControl
+{
+}
