@@ -6,7 +6,9 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
-public sealed class HidProtocolService : IDisposable
+namespace MELLEBEX;
+
+public sealed partial class HidProtocolService : IDisposable
 {
     private HidDevice _hidDevice;
     private HidStream _hidStream;

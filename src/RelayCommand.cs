@@ -6,7 +6,7 @@ namespace MELLEBEX
     /// <summary>
     /// Without canExecute the command is always enabled.
     /// </summary>
-    internal sealed class RelayCommand : ICommand
+    public sealed class RelayCommand : ICommand
     {
         private readonly Action<object?> _execute;
         private readonly Func<object?, bool>? _canExecute;
@@ -15,6 +15,11 @@ namespace MELLEBEX
         {
             _execute = execute;
             _canExecute = canExecute;
+        }
+
+        public RelayCommand(Action execute, Func<bool>? canExecute = null)
+            : this(_ => execute(), canExecute == null ? null : _ => canExecute())
+        {
         }
 
         public event EventHandler? CanExecuteChanged;

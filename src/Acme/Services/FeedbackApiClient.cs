@@ -7,7 +7,7 @@ using System.Text.Json.Serialization;
 using Windows.Graphics.Imaging;
 using Windows.Storage.Streams;
 
-namespace Acme.Services;
+namespace MELLEBEX.Services;
 
 /// <summary>
 /// Multipart submission of feedback with optional images (Bearer token).
@@ -86,7 +86,7 @@ public static class FeedbackApiClient
         // not counted in it.
         timeoutCts.CancelAfter(RequestTimeoutMs);
 
-        using var httpRequest = new HttpRequestMessage(HttpMethod.Post, $"{ApiConfig.BaseUrl}/feedback")
+        using var httpRequest = new HttpRequestMessage(HttpMethod.Post, $"{AppConfig.ApiBaseUrl}/feedback")
         {
             Content = content,
         };
