@@ -18,7 +18,7 @@ public static class AppVersion
             var v = Package.Current.Id.Version;
             return $"{v.Major}.{v.Minor}.{v.Build}.{v.Revision}";
         }
-        return (Assembly.GetEntryAssembly()?.GetName().Version ?? typeof(AppVersion).Assembly.GetName().Version)?.ToString() ?? "1.0.0.0";
+        return typeof(AppVersion).Assembly.GetName().Version?.ToString() ?? "1.0.0.0";
     }
 
     /// <summary>
