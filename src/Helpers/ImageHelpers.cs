@@ -159,7 +159,7 @@ internal static class ImageHelpers
             int srcOffset = ((cropY + row) * srcW + cropX) * 4;
             int dstOffset = row * 360 * 4;
             int bytes = actualW * 4;
-            Buffer.BlockCopy(srcPixels, srcOffset, outPixels, dstOffset, bytes);
+            System.Buffer.BlockCopy(srcPixels, srcOffset, outPixels, dstOffset, bytes);
         }
 
         using var outStream = new Windows.Storage.Streams.InMemoryRandomAccessStream();

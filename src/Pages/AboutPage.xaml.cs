@@ -153,7 +153,7 @@ public sealed partial class AboutPage : Page
             mainPage = FindParentMainPage();
             if (mainPage == null) return;
 
-            bool hasUpdate = AppUpdateManager.Instance.State == AppUpdateState.Available;
+            bool hasUpdate = AppUpdateManager.Instance.State is AppUpdateState.Available;
             mainPage.SetAppUpdateAvailable(hasUpdate);
             RefreshAppUpdateUI();
 

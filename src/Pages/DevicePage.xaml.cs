@@ -273,7 +273,7 @@ namespace MELLEBEX.Pages
                 {
                     mainPage.ShowFirmwareUpdateConfirm(
                         _resourceLoader.GetString("DevicePage_UpdateReadyMessage"),
-                        () => mainPage.ShowFirmwareUpdateOverlay(asyncAction: () => RunUpdateAndMarkResolvedAsync(mainPage)));
+                        () => mainPage.ShowFirmwareUpdateOverlay(preAction: () => RunUpdateAndMarkResolvedAsync(mainPage)));
                 }
                 else
                 {
@@ -311,7 +311,7 @@ namespace MELLEBEX.Pages
 
             mainPage.ShowFirmwareUpdateConfirm(
                 _resourceLoader.GetString("DevicePage_UpdateReadyMessage"),
-                () => mainPage.ShowFirmwareUpdateOverlay(asyncAction: () => RunUpdateAndMarkResolvedAsync(mainPage)));
+                () => mainPage.ShowFirmwareUpdateOverlay(preAction: () => RunUpdateAndMarkResolvedAsync(mainPage)));
         }
 
         private string GetNetworkErrorMessage()
@@ -555,9 +555,7 @@ namespace MELLEBEX.Pages
                         mainPage.ShowFirmwareUpdateConfirm(
                             _resourceLoader.GetString("DevicePage_RecoveryCopyFailedRetry"),
                             onConfirm: () => StartRecoveryOverlay(mainPage),
-                            onWarningConfirm: null,
-                            onCancel: null,
-                            confirmButtonText: _resourceLoader.GetString("DevicePage_RetryBtn"));
+                            confirmText: _resourceLoader.GetString("DevicePage_RetryBtn"));
                     }
                 });
             }
@@ -566,7 +564,7 @@ namespace MELLEBEX.Pages
         private void StartRecoveryOverlay(MainPage mainPage)
         {
             mainPage.ShowFirmwareUpdateOverlay(
-                asyncAction: async () =>
+                preAction: async () =>
                 {
                     // Recovery uses the same 1.5-second lead-in and 2-second success pause as the
                     // update flow.
@@ -582,7 +580,7 @@ namespace MELLEBEX.Pages
                         _vm.UpdateStatusText = string.Empty;
                     });
                 },
-                isRecoveryMode: true);
+                isRecovery: true);
         }
 
         private void UpdateBtn_Click(object sender, RoutedEventArgs e) { }

@@ -1718,7 +1718,7 @@ namespace MELLEBEX.Pages
                 // upload 2 days 23 hours ago, this poll skips and a later one uploads.
                 if (last.HasValue && DateTime.UtcNow - last.Value < interval) return;
 
-                await DeviceUploadService.Instance.GetInfoAndUploadAsync(
+                var (_, upload) = await DeviceUploadService.Instance.GetInfoAndUploadAsync(
                     AppConfig.UploadApiBaseUrl,
                     AuthManager.Instance.Token ?? string.Empty,
                     "MELLEBEX",
@@ -1726,9 +1726,9 @@ namespace MELLEBEX.Pages
                     0, 0,
                     _ => { });
 
-                // Marked done only when the upload returns without throwing, so a failure retries
-                // on the next 30 s poll.
-                AppConfig.MarkAutoUploadDone();
+                // Marked done only when the upload succeeded, so a failure retries on the next
+                // 30 s poll.
+                if (upload.IsSuccess) AppConfig.MarkAutoUploadDone();
             }
             catch (Exception)
             {

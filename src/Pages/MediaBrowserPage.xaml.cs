@@ -560,7 +560,7 @@ namespace MELLEBEX.Pages
             hoverOverlay.Children.Add(new Ellipse
             {
                 Width = 170, Height = 170,
-                Fill = new SolidColorBrush(Windows.UI.ColorHelper.FromArgb(153, 0, 0, 0))
+                Fill = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(153, 0, 0, 0))
             });
 
             var iconsPanel = new StackPanel
@@ -600,6 +600,7 @@ namespace MELLEBEX.Pages
                 {
                     // Delete acts on the current selection. An unselected card becomes the only
                     // selection (non-range toggle) before the dialog opens.
+                    _vm.ClearSelection();
                     _vm.ToggleSelect(item.FilePath, false);
                     UpdateAllSelectionRings();
                 }
@@ -699,7 +700,7 @@ namespace MELLEBEX.Pages
                 bool highlighted = _vm.HighlightedPath == item.FilePath;
                 if (highlighted)
                 {
-                    border.Background = new SolidColorBrush(Windows.UI.ColorHelper.FromArgb(255, 0, 120, 212));
+                    border.Background = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 0, 120, 212));
                 }
                 else
                 {
@@ -731,7 +732,7 @@ namespace MELLEBEX.Pages
                         TextAlignment = TextAlignment.Left,
                         MaxWidth = 170,
                         HorizontalAlignment = HorizontalAlignment.Center,
-                        Background = new SolidColorBrush(Windows.UI.ColorHelper.FromArgb(255, 0, 120, 212)),
+                        Background = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 0, 120, 212)),
                         BorderThickness = new Microsoft.UI.Xaml.Thickness(0),
                         CornerRadius = new CornerRadius(3),
                         Padding = new Microsoft.UI.Xaml.Thickness(6, 2, 6, 2)
@@ -764,7 +765,7 @@ namespace MELLEBEX.Pages
                     sp.Children.Add(tb);
                     // Focus is queued at low priority so it runs after the new TextBox is in the
                     // visual tree.
-                    DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () => tb.Focus(FocusState.Programmatic));
+                    DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, () => tb.Focus(FocusState.Programmatic));
                 }
                 else
                 {
@@ -787,7 +788,7 @@ namespace MELLEBEX.Pages
                         Padding = new Microsoft.UI.Xaml.Thickness(6, 2, 6, 2),
                         HorizontalAlignment = HorizontalAlignment.Center,
                         Background = hl
-                            ? new SolidColorBrush(Windows.UI.ColorHelper.FromArgb(255, 0, 120, 212))
+                            ? new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 0, 120, 212))
                             : null,
                         Tag = item.FilePath + "_nameborder"
                     };
@@ -1548,7 +1549,7 @@ namespace MELLEBEX.Pages
             {
                 var ext = System.IO.Path.GetExtension(p).TrimStart('.').ToLowerInvariant();
                 var isVideo = new[] { "mp4", "mov", "avi", "mkv", "m4v", "wmv" }.Contains(ext);
-                return new MELLEBEX.Models.MediaPickerItem { IsVideo = isVideo, OriginalExtension = ext };
+                return new MELLEBEX.Models.MediaPickerItem { IsVideo = isVideo, OriginalExtension = ext, FilePath = p };
             }
 
             if (_vm.Section == SidebarItem.Photos)
@@ -1668,8 +1669,8 @@ namespace MELLEBEX.Pages
         {
             // Mutates the shared brushes set in OnNavigatedTo instead of replacing resources, so
             // the change takes effect in place.
-            _btnFromFilesBg.Color = canImport ? Windows.UI.ColorHelper.FromArgb(255, 255, 140, 0) : Windows.UI.ColorHelper.FromArgb(255, 77, 77, 77);
-            _btnFromFilesFg.Color = canImport ? Microsoft.UI.Colors.White : Windows.UI.ColorHelper.FromArgb(255, 136, 136, 136);
+            _btnFromFilesBg.Color = canImport ? Microsoft.UI.ColorHelper.FromArgb(255, 255, 140, 0) : Microsoft.UI.ColorHelper.FromArgb(255, 77, 77, 77);
+            _btnFromFilesFg.Color = canImport ? Microsoft.UI.Colors.White : Microsoft.UI.ColorHelper.FromArgb(255, 136, 136, 136);
             BtnFromFiles.IsEnabled = canImport;
         }
 
@@ -1712,7 +1713,7 @@ namespace MELLEBEX.Pages
             TxtCountLabel.Text = $"{count}/{limit}";
             TxtCountLabel.Foreground = atLimit
                 ? new Microsoft.UI.Xaml.Media.SolidColorBrush(Microsoft.UI.Colors.Red)
-                : new Microsoft.UI.Xaml.Media.SolidColorBrush(Windows.UI.ColorHelper.FromArgb(204, 255, 255, 255));
+                : new Microsoft.UI.Xaml.Media.SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(204, 255, 255, 255));
         }
 
         // ------------------------------------------------------------------ keyboard

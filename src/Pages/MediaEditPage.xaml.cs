@@ -315,8 +315,9 @@ namespace MELLEBEX.Pages
                 BeginHandleDrag();
 
             double newX = _handleStartX + e.Delta.Translation.X;
-            // The 1 px gap keeps the start handle strictly left of the end handle.
-            double maxX = _handleEndX - 1;
+            // The gap of a handle plus the playhead line keeps the start handle left of the end
+            // handle, so the trim start stays below the trim end.
+            double maxX = _handleEndX - (HandleW + PlayheadLineW);
             _handleStartX = Math.Clamp(newX, 0, maxX);
 
             RefreshTrimUI();
@@ -341,7 +342,7 @@ namespace MELLEBEX.Pages
 
             double newX = _handleEndX + e.Delta.Translation.X;
             // Keeps the end handle strictly right of the start handle and inside the track.
-            double minX = _handleStartX + 1;
+            double minX = _handleStartX + HandleW + PlayheadLineW;
             double maxX = _trimTrackWidth - HandleW;
             _handleEndX = Math.Clamp(newX, minX, maxX);
 
@@ -706,14 +707,15 @@ namespace MELLEBEX.Pages
             try
             {
                 await owner.ConfirmMediaEditAsync(request, cropRect, _trimStart, _trimEnd);
-                succeeded = true;
+                // The view model reports a failed conversion in ImportError instead of throwing.
+                succeeded = owner.ImportError == null;
             }
             finally
             {
                 owner.PropertyChanged -= OnProgressChanged;
                 dashboard?.HideConvertingOverlay();
             }
-            // The done notice appears only when the conversion returns without throwing.
+            // The done notice appears only when the conversion finished without an error.
             if (succeeded) dashboard?.ShowSyncDoneToast();
 
             Frame.GoBack();

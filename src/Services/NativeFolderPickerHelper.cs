@@ -88,6 +88,12 @@ namespace MELLEBEX.Services
         }
 
         /// <summary>
+        /// The shell's FileOpenDialog coclass; a new instance is cast to IFileOpenDialog.
+        /// </summary>
+        [ComImport, Guid("DC1C5A9C-E88A-4DDE-A5A1-60F82A20AEF7")]
+        private class FileOpenDialogRCW { }
+
+        /// <summary>
         /// Opens a native folder picker window and returns the selected folder's absolute path, or null if cancelled.
         /// Must be called on the UI thread (a .NET-native modal dialog, ownerHwnd is WinUI3's own native window handle).
         /// </summary>

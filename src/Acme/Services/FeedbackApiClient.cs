@@ -95,10 +95,22 @@ public static class FeedbackApiClient
             httpRequest.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         }
 
-        using var response = await Http.SendAsync(httpRequest, timeoutCts.Token);
-        // The body is read before the status check so that error responses can be parsed into
-        // field messages.
-        var body = await response.Content.ReadAsStringAsync(timeoutCts.Token);
+        HttpResponseMessage response;
+        string body;
+        try
+        {
+            response = await Http.SendAsync(httpRequest, timeoutCts.Token);
+            // The body is read before the status check so that error responses can be parsed into
+            // field messages.
+            body = await response.Content.ReadAsStringAsync(timeoutCts.Token);
+        }
+        catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+        {
+            // Only the 30 s budget ran out; a cancel by the caller still surfaces as
+            // OperationCanceledException. Status 0 marks that no HTTP response arrived.
+            throw new FeedbackApiException(0, "FEEDBACK_SUBMIT_TIMEOUT");
+        }
+        using var responseScope = response;
 
         if (!response.IsSuccessStatusCode)
         {
