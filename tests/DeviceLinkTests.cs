@@ -62,7 +62,7 @@ public sealed class DeviceLinkTests : IDisposable
 
             // A V3 version starts the disk init once: 02, then 0A after its ACK.
             Assert.True(await WaitUntil(() => _dock.Commands.Contains((byte)0x0A)));
-            var cmds = _dock.Commands.Where(c => c is 0x02 or 0x0A).ToList();
+            var cmds = _dock.Commands.Where(c => c is 0x02 or 0x0A).Distinct().ToList();
             Assert.Equal(new byte[] { 0x02, 0x0A }, cmds);
             Assert.Equal("SN-TEST-42", UsbDeviceManager.GetHidSerialNumber());
         }

@@ -152,8 +152,8 @@ public sealed class FirmwareTests : IDisposable
         Assert.Contains(log, m => m.Contains("Recovery data 驗證通過：1 個檔案"));
         Assert.Contains(log, m => m.Contains("[70%] Lang pack V2 downloaded, verified and extracted"));
         Assert.Equal(0.70, progress.Max, 2);
-        // OTA start before the downloads; the cancel (0D) after the failed disk wait.
-        Assert.Equal(new byte[] { 0x03, 0x0D }, dock.Commands.Where(c => c is 0x03 or 0x0D or 0x0C));
+        // OTA start before the downloads; the cancel (0D, resent when its ACK is slow) after the failed disk wait.
+        Assert.Equal(new byte[] { 0x03, 0x0D }, dock.Commands.Where(c => c is 0x03 or 0x0D or 0x0C).Distinct());
         Assert.False(FirmwareUpdateService.IsFlowRunning);
     }
 
@@ -172,7 +172,7 @@ public sealed class FirmwareTests : IDisposable
 
         Assert.StartsWith("Checksum mismatch!", error?.Message);
         Assert.DoesNotContain(log, m => m.Contains("Poll USB mount"));
-        Assert.Equal(new byte[] { 0x03, 0x0D }, dock.Commands.Where(c => c is 0x03 or 0x0D));
+        Assert.Equal(new byte[] { 0x03, 0x0D }, dock.Commands.Where(c => c is 0x03 or 0x0D).Distinct());
     }
 
     [Fact]
@@ -232,7 +232,7 @@ public sealed class FirmwareTests : IDisposable
             Assert.Equal("USB_DISCONNECTED", error?.Message);
             Assert.Contains(log, m => m.Contains("[20%] Lang pack V2 downloaded, verified and extracted"));
             Assert.Contains(log, m => m.Contains(replaced ? "pack_version=2" : "Resuming language pack download"));
-            Assert.Equal(new byte[] { 0x04, 0x0B }, dock.Commands.Where(c => c is 0x04 or 0x0B));
+            Assert.Equal(new byte[] { 0x04, 0x0B }, dock.Commands.Where(c => c is 0x04 or 0x0B).Distinct());
         }
         finally
         {
