@@ -4,6 +4,8 @@ using System.Net.Http;
 using MELLEBEX.Services;
 using Xunit;
 
+using static MELLEBEX.Tests.TestWait;
+
 namespace MELLEBEX.Tests;
 
 [Collection("server")]
@@ -94,8 +96,7 @@ public class AppUpdateTests
             using var http = ApiHttp.Create();
             using var resp = await http.GetAsync($"{AppConfig.ApiBaseUrl}/api/firmware/latest/?device_type=MELLEBEX");
             Assert.Equal(426, (int)resp.StatusCode);
-            for (int i = 0; i < 100 && !ForceUpdateManager.Instance.IsRequired; i++) await Task.Delay(50);
-            Assert.True(ForceUpdateManager.Instance.IsRequired);
+            Assert.True(await WaitUntil(() => ForceUpdateManager.Instance.IsRequired));
             Assert.Equal("99.1", ForceUpdateManager.Instance.MinimumVersion);
         }
         finally { _fixture.Server.RequireMinimumAppVersion(null); }

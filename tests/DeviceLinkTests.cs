@@ -3,6 +3,8 @@ using DockDeviceStandIn;
 using MELLEBEX.Services;
 using Xunit;
 
+using static MELLEBEX.Tests.TestWait;
+
 namespace MELLEBEX.Tests;
 
 /// <summary>
@@ -31,17 +33,6 @@ public sealed class DeviceLinkTests : IDisposable
         s_list.Value.Plug(_dock);
         App.Hid.StartMonitoring();
         Assert.True(await WaitUntil(() => App.Hid.IsConnected && App.Hid.DeviceFirmwareVersion == _dock.FirmwareVersion));
-    }
-
-    private static async Task<bool> WaitUntil(Func<bool> condition, int timeoutMs = 5000)
-    {
-        var sw = Stopwatch.StartNew();
-        while (!condition())
-        {
-            if (sw.ElapsedMilliseconds > timeoutMs) return false;
-            await Task.Delay(20);
-        }
-        return true;
     }
 
     [Fact]

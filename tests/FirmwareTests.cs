@@ -8,6 +8,8 @@ using MELLEBEX.Services;
 using MELLEBEX.ViewModels;
 using Xunit;
 
+using static MELLEBEX.Tests.TestWait;
+
 namespace MELLEBEX.Tests;
 
 /// <summary>
@@ -44,17 +46,6 @@ public sealed class FirmwareTests : IDisposable
         App.Hid.StartMonitoring();
         Assert.True(await WaitUntil(() => App.Hid.IsConnected && App.Hid.DeviceFirmwareVersion == version));
         return _dock;
-    }
-
-    private static async Task<bool> WaitUntil(Func<bool> condition, int timeoutMs = 5000)
-    {
-        var sw = Stopwatch.StartNew();
-        while (!condition())
-        {
-            if (sw.ElapsedMilliseconds > timeoutMs) return false;
-            await Task.Delay(20);
-        }
-        return true;
     }
 
     private static byte[] Bytes(int length, int seed) => Enumerable.Range(0, length).Select(i => (byte)(i * 31 + seed)).ToArray();

@@ -22,3 +22,18 @@ public sealed class ServerFixture : IAsyncLifetime
 
 [CollectionDefinition("server")]
 public sealed class ServerCollection : ICollectionFixture<ServerFixture> { }
+
+internal static class TestWait
+{
+    /// <summary>Polls until the condition holds; false after the timeout.</summary>
+    public static async Task<bool> WaitUntil(Func<bool> condition, int timeoutMs = 5000)
+    {
+        var sw = System.Diagnostics.Stopwatch.StartNew();
+        while (!condition())
+        {
+            if (sw.ElapsedMilliseconds > timeoutMs) return false;
+            await Task.Delay(20);
+        }
+        return true;
+    }
+}

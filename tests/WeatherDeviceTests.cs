@@ -9,6 +9,8 @@ using MELLEBEX.Pages;
 using MELLEBEX.ViewModels;
 using Xunit;
 
+using static MELLEBEX.Tests.TestWait;
+
 namespace MELLEBEX.Tests;
 
 /// <summary>
@@ -32,17 +34,6 @@ public sealed class WeatherDeviceTests : IDisposable
         // App.Hid keeps the last cities for the whole process and resends them on every connect;
         // later tests start as a fresh process would, with none.
         typeof(HidProtocolService).GetField("_pendingEntries", Instance)!.SetValue(App.Hid, null);
-    }
-
-    private static async Task<bool> WaitUntil(Func<bool> condition, int timeoutMs = 5000)
-    {
-        var sw = Stopwatch.StartNew();
-        while (!condition())
-        {
-            if (sw.ElapsedMilliseconds > timeoutMs) return false;
-            await Task.Delay(20);
-        }
-        return true;
     }
 
     [Fact]
