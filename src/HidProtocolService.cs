@@ -153,6 +153,8 @@ public sealed partial class HidProtocolService : IDisposable
                         _hidStream.ReadTimeout = -1;
                         _hidStream.WriteTimeout = 3000;
                         _isListening = true;
+                        // A new HID link ends any earlier switch to USB storage.
+                        IsSwitchingToUsb = false;
 
                         // Start listening at once so replies such as the firmware version (0x05) are received.
                         _ = Task.Run(StartListeningToDevice);

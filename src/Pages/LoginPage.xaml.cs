@@ -37,15 +37,7 @@ namespace MELLEBEX.Pages
 
             SyncLabels();
 
-            AuthManager.Instance.PropertyChanged += (_, e) =>
-            {
-                if (e.PropertyName == nameof(AuthManager.IsAuthenticated) && AuthManager.Instance.IsAuthenticated)
-                {
-                    // Queued so that Frame.Navigate runs on this page's UI thread, whichever
-                    // thread raised PropertyChanged.
-                    DispatcherQueue.TryEnqueue(() => Frame.Navigate(typeof(MainPage)));
-                }
-            };
+            // MainWindow routes to MainPage when IsAuthenticated turns true.
 
             // Completed fires when the reset flow finishes → return to Sign In
             ForgotPanel.Completed += (_, _) => ReturnToSignInFromForgotPanel();
