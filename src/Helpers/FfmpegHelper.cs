@@ -100,15 +100,7 @@ public static class FfmpegHelper
     internal static async Task<string?> ExtractFrameAsync(string videoPath, double? seconds, string extension)
     {
         var output = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + extension);
-        var psi = new ProcessStartInfo(FfmpegPath)
-        {
-            UseShellExecute = false,
-            CreateNoWindow = true,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        };
-        psi.ArgumentList.Add("-hide_banner");
-        psi.ArgumentList.Add("-nostdin");
+        var psi = NewStartInfo();
         if (seconds != null)
         {
             psi.ArgumentList.Add("-ss");
@@ -145,15 +137,7 @@ public static class FfmpegHelper
     /// <summary>What "ffmpeg -i" prints about the input (it exits with an error, having no output), or null.</summary>
     private static string? ProbeInput(string path)
     {
-        var psi = new ProcessStartInfo(FfmpegPath)
-        {
-            UseShellExecute = false,
-            CreateNoWindow = true,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        };
-        psi.ArgumentList.Add("-hide_banner");
-        psi.ArgumentList.Add("-nostdin");
+        var psi = NewStartInfo();
         psi.ArgumentList.Add("-i");
         psi.ArgumentList.Add(path);
         try
@@ -170,5 +154,20 @@ public static class FfmpegHelper
         {
             return null;
         }
+    }
+
+    /// <summary>A hidden ffmpeg run with both pipes redirected, its arguments starting "-hide_banner -nostdin".</summary>
+    private static ProcessStartInfo NewStartInfo()
+    {
+        var psi = new ProcessStartInfo(FfmpegPath)
+        {
+            UseShellExecute = false,
+            CreateNoWindow = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        psi.ArgumentList.Add("-hide_banner");
+        psi.ArgumentList.Add("-nostdin");
+        return psi;
     }
 }

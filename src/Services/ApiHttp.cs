@@ -13,7 +13,7 @@ namespace MELLEBEX.Services;
 /// </summary>
 public static class ApiHttp
 {
-    public const string MinimumVersionHeader = "X-Minimum-Version";
+    private const string MinimumVersionHeader = "X-Minimum-Version";
 
     private static readonly TimeSpan DefaultTimeout = TimeSpan.FromSeconds(30);
 

@@ -13,7 +13,7 @@ namespace MELLEBEX.Services;
 /// </summary>
 public static class AppConfig
 {
-    public const string DefaultApiBaseUrl = "https://account.example";
+    private const string DefaultApiBaseUrl = "https://account.example";
 
     private static readonly object s_lock = new();
     private static readonly string SettingsFolder = Path.Combine(

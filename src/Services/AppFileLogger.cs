@@ -11,7 +11,7 @@ public static class AppFileLogger
 {
     private static readonly object s_lock = new();
 
-    public static string DefaultDirectory { get; } = Path.Combine(
+    private static readonly string DefaultDirectory = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MELLEBEX", "logs");
 
     public static bool Enabled

@@ -23,7 +23,7 @@ public sealed class DockDevice : HidDevice
         FirmwareVersion = firmwareVersion;
     }
 
-    public string Serial { get; }
+    private string Serial { get; }
 
     /// <summary>Reported by CMD 05 as 16 NUL-padded ASCII bytes.</summary>
     public string FirmwareVersion { get; set; }

@@ -18,8 +18,6 @@ public sealed partial class DockServer
         public required string Email { get; init; }
         public byte[]? Salt { get; set; }
         public byte[]? PasswordHash { get; set; }
-        public string? Phone { get; init; }
-        public string? Address { get; init; }
     }
 
     /// <summary>One image of a feedback submission as it arrived.</summary>
@@ -27,8 +25,7 @@ public sealed partial class DockServer
 
     /// <summary>One feedback submission as it arrived, with the account that sent it.</summary>
     public sealed record FeedbackSubmission(int Id, string Email, string Type, string Content, string DeviceName,
-        string? AppVersion, string? OsVersion, string? DeviceSn, string? DeviceFwVersion,
-        IReadOnlyList<FeedbackImage> Images, DateTime CreatedAt);
+        string? AppVersion, IReadOnlyList<FeedbackImage> Images, DateTime CreatedAt);
 
     private static readonly string[] FeedbackTypes = ["suggestion", "issue", "other"];
 
@@ -75,7 +72,7 @@ public sealed partial class DockServer
             {
                 if (_accounts.ContainsKey(email!))
                     return Results.Json(new { email = new[] { "A user with this email already exists." } }, statusCode: 400);
-                var account = new Account { Email = email!, Phone = Str(body, "phone"), Address = Str(body, "address") };
+                var account = new Account { Email = email! };
                 SetPassword(account, password!);
                 _accounts[email!] = account;
             }
@@ -211,9 +208,7 @@ public sealed partial class DockServer
             lock (_accountLock)
             {
                 submission = new FeedbackSubmission(_feedback.Count + 1, email, type ?? "other", content, deviceName,
-                    form["app_version"].FirstOrDefault(), form["os_version"].FirstOrDefault(),
-                    form["device_sn"].FirstOrDefault(), form["device_fw_version"].FirstOrDefault(),
-                    images, DateTime.UtcNow);
+                    form["app_version"].FirstOrDefault(), images, DateTime.UtcNow);
                 _feedback.Add(submission);
             }
             return Results.Json(new

@@ -26,8 +26,8 @@ public sealed partial class DockServer
         Publish("firmware", deviceType, version, null, filename ?? $"{deviceType}_{version}.bin", data);
 
     /// <summary>Publishes a recovery data zip; returns its id.</summary>
-    public int PublishMetadata(string deviceType, string version, byte[] zip, string? filename = null) =>
-        Publish("metadata", deviceType, version, null, filename ?? $"{deviceType}_metadata_{version}.zip", zip);
+    public int PublishMetadata(string deviceType, string version, byte[] zip) =>
+        Publish("metadata", deviceType, version, null, $"{deviceType}_metadata_{version}.zip", zip);
 
     /// <summary>Publishes a V1 (flat .bin) language pack zip for one firmware version; returns its id.</summary>
     public int PublishLangPack(string product, string fwVersion, byte[] zip) =>
