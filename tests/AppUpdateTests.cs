@@ -34,7 +34,12 @@ public class AppUpdateTests
         Assert.True(ForceUpdateManager.Instance.IsRequired);
         Assert.Equal("98.0", ForceUpdateManager.Instance.MinimumVersion);
 
-        _fixture.Server.PublishAppUpdate(AppVersion.Current, null, forceUpdate: false, minimumVersion: null, Zip());
+        _fixture.Server.PublishAppUpdate("99.0.0.0", null, forceUpdate: true, minimumVersion: null, Zip());
+        await AppUpdateManager.Instance.CheckForUpdateOrThrowAsync();
+        Assert.Equal("99.0.0.0", ForceUpdateManager.Instance.MinimumVersion);
+
+        // A forced release the app already has does not lock it.
+        _fixture.Server.PublishAppUpdate(AppVersion.Current, null, forceUpdate: true, minimumVersion: AppVersion.Current, Zip());
         await AppUpdateManager.Instance.CheckForUpdateAsync();
         Assert.IsType<AppUpdateState.Idle>(AppUpdateManager.Instance.State);
         Assert.False(ForceUpdateManager.Instance.IsRequired);

@@ -79,8 +79,11 @@ public sealed class AppUpdateManager : INotifyPropertyChanged
         var root = doc.RootElement;
         string? version = Str(root, "version");
         string? notes = Str(root, "release_notes");
-        bool force = root.TryGetProperty("force_update", out var f) && f.ValueKind == JsonValueKind.True;
-        ForceUpdateManager.Instance.ApplyCheckResult(force, Str(root, "minimum_version"), version, notes);
+        string? minimum = Str(root, "minimum_version");
+        // A forced release locks only an app older than its minimum (or its version without one).
+        bool force = root.TryGetProperty("force_update", out var f) && f.ValueKind == JsonValueKind.True
+            && AppVersion.Compare(AppVersion.Current, string.IsNullOrWhiteSpace(minimum) ? version ?? "" : minimum) < 0;
+        ForceUpdateManager.Instance.ApplyCheckResult(force, minimum, version, notes);
 
         if (State is AppUpdateState.Downloading or AppUpdateState.Installing) return;
         State = !string.IsNullOrEmpty(version) && AppVersion.Compare(version, AppVersion.Current) > 0
