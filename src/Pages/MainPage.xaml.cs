@@ -1015,6 +1015,8 @@ namespace MELLEBEX.Pages
             foreach (var section in _navigatedSections)
             {
                 var frame = FrameForSection(section);
+                // A cached page (MediaBrowserPage) leaves the frame's cache, so it is built anew.
+                if (frame.Content is Page page) page.NavigationCacheMode = Microsoft.UI.Xaml.Navigation.NavigationCacheMode.Disabled;
                 NavigateFrame(frame, section);
                 frame.BackStack.Clear();
                 frame.ForwardStack.Clear();
@@ -1332,8 +1334,8 @@ namespace MELLEBEX.Pages
         }
 
         /// <summary>
-        /// Media sections leave the visited set, so their next visit builds a fresh
-        /// MediaBrowserPage. The timestamp paces RequestStorageMode.
+        /// Media sections leave the visited set, so their next visit navigates the cached
+        /// MediaBrowserPage again and it reloads its list. The timestamp paces RequestStorageMode.
         /// </summary>
         public void OnDeviceConnected()
         {
