@@ -1015,8 +1015,10 @@ namespace MELLEBEX.Pages
             foreach (var section in _navigatedSections)
             {
                 var frame = FrameForSection(section);
-                // A cached page (MediaBrowserPage) leaves the frame's cache, so it is built anew.
-                if (frame.Content is Page page) page.NavigationCacheMode = Microsoft.UI.Xaml.Navigation.NavigationCacheMode.Disabled;
+                // Emptying the frame's page cache makes a cached MediaBrowserPage build anew.
+                int cacheSize = frame.CacheSize;
+                frame.CacheSize = 0;
+                frame.CacheSize = cacheSize;
                 NavigateFrame(frame, section);
                 frame.BackStack.Clear();
                 frame.ForwardStack.Clear();
