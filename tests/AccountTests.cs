@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.Loader;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -28,9 +29,13 @@ public class AccountTests
 
     private static string NewEmail() => $"u{Guid.NewGuid():N}@example.com";
 
-    /// <summary>AuthManager as the app constructs it at start-up, reading the stored session.</summary>
-    private static AuthManager FreshAuthManager() =>
-        (AuthManager)Activator.CreateInstance(typeof(AuthManager), nonPublic: true)!;
+    /// <summary>
+    /// AuthManager.Instance as a new process builds it at start-up, its static fields included,
+    /// reading the stored session: the app's assembly is loaded afresh for it.
+    /// </summary>
+    private static dynamic FreshAuthManager() =>
+        new AssemblyLoadContext(null).LoadFromAssemblyPath(typeof(AuthManager).Assembly.Location)
+            .GetType(typeof(AuthManager).FullName!)!.GetProperty(nameof(AuthManager.Instance))!.GetValue(null)!;
 
     private static string Jwt(object payload)
     {

@@ -15,9 +15,6 @@ namespace MELLEBEX.Services
     /// </summary>
     public class AuthManager : INotifyPropertyChanged
     {
-        // ── Singleton ────────────────────────────────────────────────────
-        public static AuthManager Instance { get; } = new();
-
         // ── 偏好設置鍵名 ─────────────────────────────────────────────────
         private const string TokenKey    = "auth_token";
         private const string UserKey     = "auth_user";
@@ -38,6 +35,11 @@ namespace MELLEBEX.Services
         {
             PropertyNameCaseInsensitive = true
         };
+
+        // ── Singleton ────────────────────────────────────────────────────
+        // Declared after the static fields above: they initialise in order, and the
+        // constructor's Restore reads them.
+        public static AuthManager Instance { get; } = new();
 
         // ── 公開狀態 ─────────────────────────────────────────────────────
         public string? Token    => GetSetting(TokenKey);
