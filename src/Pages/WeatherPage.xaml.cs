@@ -116,14 +116,6 @@ namespace MELLEBEX.Pages
             _onHidSendError = (err) =>
                 DispatcherQueue.TryEnqueue(() => AppendHidLog("⚠ Send error: " + err));
 
-            // ── 事件訂閱（全部用具名欄位，不用匿名 lambda 直接 +=）────────
-            App.Hid.ConnectionChanged += _onHidConnection;
-            App.Hid.LogMessage += _onHidLog;
-            App.Hid.DataReceived += _onHidDataReceived;
-            App.Hid.DataSent += _onHidDataSent;
-            App.Hid.SendError += _onHidSendError;
-            MainPage.HidReadyChanged += _onHidReadyChanged;
-
             _onCitiesChanged = (_, _) =>
                 DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Normal, RefreshCityListButtons);
 
@@ -156,18 +148,12 @@ namespace MELLEBEX.Pages
                     }
                 });
 
-            _vm.Cities.CollectionChanged += _onCitiesChanged;
-            _vm.Suggestions.CollectionChanged += _onSuggestionsChanged;
-            _vm.PropertyChanged += _onVmPropertyChanged;
-
             // DeviceCheck 變更時直接刷新 UI
             _onDeviceCheckChanged = (_, _) =>
                 DispatcherQueue.TryEnqueue(() => RefreshFeaturedAndEmpty());
-            DebugPage.DeviceCheckChanged += _onDeviceCheckChanged;
 
             _onNetworkStatusChanged = (_) =>
                 DispatcherQueue.TryEnqueue(async () => await HandleNetworkStatusChangedAsync());
-            Windows.Networking.Connectivity.NetworkInformation.NetworkStatusChanged += _onNetworkStatusChanged;
 
             // ── 生命週期 ─────────────────────────────────────────────────
 
@@ -180,6 +166,22 @@ namespace MELLEBEX.Pages
                 // list.
                 _initialPushDone = false;
                 _isPageActive = true;
+
+                // ── 事件訂閱（全部用具名欄位，不用匿名 lambda 直接 +=）────────
+                // Made here rather than in the constructor, so a page loaded again after Unloaded
+                // resubscribes.
+                App.Hid.ConnectionChanged += _onHidConnection;
+                App.Hid.LogMessage += _onHidLog;
+                App.Hid.DataReceived += _onHidDataReceived;
+                App.Hid.DataSent += _onHidDataSent;
+                App.Hid.SendError += _onHidSendError;
+                MainPage.HidReadyChanged += _onHidReadyChanged;
+                _vm.Cities.CollectionChanged += _onCitiesChanged;
+                _vm.Suggestions.CollectionChanged += _onSuggestionsChanged;
+                _vm.PropertyChanged += _onVmPropertyChanged;
+                DebugPage.DeviceCheckChanged += _onDeviceCheckChanged;
+                Windows.Networking.Connectivity.NetworkInformation.NetworkStatusChanged += _onNetworkStatusChanged;
+
                 await _vm.InitialiseAsync();
                 await CheckLocationPermissionAsync();
                 RefreshFeaturedAndEmpty();

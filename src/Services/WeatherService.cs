@@ -212,10 +212,10 @@ namespace MELLEBEX.Services
             {
                 RunOnUi(() =>
                 {
-                    // Only the call whose source is still current clears IsSearching, so an older
-                    // query finishing late cannot switch off the indicator of a newer one still
-                    // running.
-                    if (ReferenceEquals(_suggestCts, cts))
+                    // Only the call whose source is still current (or was dropped by
+                    // ClearSuggestions, leaving none) clears IsSearching, so an older query
+                    // finishing late cannot switch off the indicator of a newer one still running.
+                    if (ReferenceEquals(_suggestCts, cts) || _suggestCts is null)
                     {
                         IsSearching = false;
                     }
