@@ -64,7 +64,8 @@ namespace MELLEBEX.Pages
                         "Update to the latest version to continue using DDocCompanion.");
                 // Don't clobber a retry/installing state the update handler set.
                 if (!_installing && AppUpdateManager.Instance.State is not AppUpdateState.Downloading)
-                    BtnUpdateNow.Content = T("ForceUpdate_UpdateNow", "Update");
+                    BtnUpdateNow.Content = ErrorText.Visibility == Visibility.Visible
+                        ? T("ForceUpdate_Retry", "Retry") : T("ForceUpdate_UpdateNow", "Update");
             }
             Visibility = should ? Visibility.Visible : Visibility.Collapsed;
             if (should != wasVisible) ShownChanged?.Invoke(should);

@@ -159,9 +159,10 @@ namespace MELLEBEX.Pages
         {
             ForgotPanel.Visibility = Visibility.Collapsed;
             PanelLoginForm.Visibility = Visibility.Visible;
-            // Restores the header title that the reset flow replaced, and re-applies the current
-            // mode's labels.
+            // Restores the header title and the empty subtitle that the reset flow replaced, and
+            // re-applies the current mode's labels.
             SyncLabels();
+            TxtSubtitle.Text = string.Empty;
             ShowError(null);
         }
 

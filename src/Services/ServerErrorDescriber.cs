@@ -101,7 +101,9 @@ namespace MELLEBEX.Services
                 if (e is TimeoutException || e is OperationCanceledException || LooksLikeTimeoutCode(e.Message))
                     sawTimeout = true;
 
-                if (e is HttpRequestException hre && hre.StatusCode != null) sawStatus = true;
+                // A status error's message carries the server's reply text, which is no transport
+                // cause, so it is not matched against the keywords below.
+                if (e is HttpRequestException hre && hre.StatusCode != null) { sawStatus = true; continue; }
 
                 var m = e.Message ?? "";
                 // Matching is ordinal and case-sensitive, so "ssl" in lower case does not match.

@@ -269,7 +269,7 @@ public static class FeedbackApiClient
             inputStream.Seek(0);
 
             var decoder = await BitmapDecoder.CreateAsync(inputStream);
-            var softwareBitmap = await decoder.GetSoftwareBitmapAsync();
+            using var softwareBitmap = await decoder.GetSoftwareBitmapAsync();
             var originalWidth = decoder.PixelWidth;
             var originalHeight = decoder.PixelHeight;
 
