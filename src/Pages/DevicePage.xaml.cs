@@ -393,7 +393,9 @@ namespace MELLEBEX.Pages
             }
             catch (OperationCanceledException)
             {
-                _vm.UpdateStatusText = _resourceLoader.GetString("DevicePage_UpdateCancelled");
+                // A cancelled run did not update the device, so it is left as an error and
+                // RunUpdateAndMarkResolvedAsync does not mark the firmware up to date.
+                _vm.UpdateErrorMessage = _resourceLoader.GetString("DevicePage_UpdateCancelled");
             }
             catch (Exception ex)
             {
@@ -414,11 +416,11 @@ namespace MELLEBEX.Pages
                 var serverMessage = (isServerDown || isServerFailure)
                     ? ServerErrorDescriber.Describe(ex)
                     : null;
-                // On disconnect both texts are cleared, so the error line hides and the alert
-                // below carries the message.
+                // On disconnect the error is the disconnect text and the status is cleared; the
+                // alert below carries the same message.
                 if (isUsbDisconnected)
                 {
-                    _vm.UpdateErrorMessage = string.Empty;
+                    _vm.UpdateErrorMessage = _resourceLoader.GetString("DevicePage_UsbDisconnectedMessage");
                     _vm.UpdateStatusText = string.Empty;
                 }
                 else

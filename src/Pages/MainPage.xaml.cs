@@ -627,8 +627,8 @@ namespace MELLEBEX.Pages
                         return;
                     }
 
-                    // Rethrows the pre-action's exception. Only TaskCanceledException is caught
-                    // here.
+                    // Rethrows the pre-action's exception. A TaskCanceledException is ignored; any
+                    // other closes the overlay and shows its message.
                     await preActionTask;
                 }
                 // Other code may set this while the pre-action runs, to skip the success path.
@@ -673,6 +673,14 @@ namespace MELLEBEX.Pages
                 });
             }
             catch (TaskCanceledException) { }
+            catch (Exception ex)
+            {
+                DispatcherQueue.TryEnqueue(() =>
+                {
+                    HideFirmwareUpdateOverlay();
+                    ShowWarningAlert(ex.Message);
+                });
+            }
             finally
             {
                 // Runs on success, abort and cancellation alike.
