@@ -115,11 +115,12 @@ namespace MELLEBEX
                 var displayArea = DisplayArea.GetFromWindowId(windowId, DisplayAreaFallback.Primary);
                 if (displayArea != null)
                 {
-                    // Centers within the work area, which excludes the taskbar. For a 1920 x 1040
-                    // work area at 0,0: x = (1920 - 1024) / 2 = 448 and y = (1040 - 710) / 2 =
-                    // 165.
-                    var x = displayArea.WorkArea.X + (displayArea.WorkArea.Width - size.Width) / 2;
-                    var y = displayArea.WorkArea.Y + (displayArea.WorkArea.Height - size.Height) / 2;
+                    // Centers the window's actual size, which the DPI-scaled minimum may have
+                    // enlarged, within the work area, which excludes the taskbar. For a 1920 x
+                    // 1040 work area at 0,0 and 100 %: x = (1920 - 1024) / 2 = 448 and
+                    // y = (1040 - 710) / 2 = 165.
+                    var x = displayArea.WorkArea.X + (displayArea.WorkArea.Width - _appWindow.Size.Width) / 2;
+                    var y = displayArea.WorkArea.Y + (displayArea.WorkArea.Height - _appWindow.Size.Height) / 2;
                     _appWindow.Move(new Windows.Graphics.PointInt32(x, y));
                 }
             }
