@@ -425,6 +425,8 @@ public class AccountTests
         Location = "Taipei",
         AppVersion = "1.0.0",
         FirmwareVersion = "V03.01",
+        StorageTotalBytes = 4_000_000_000,
+        StorageUsedBytes = 1_500_000_000,
         WeatherFetchCount = 7,
     };
 
@@ -444,6 +446,8 @@ public class AccountTests
         var config = root.GetProperty("configurations");
         Assert.Equal("V03.01", config.GetProperty("device_firmware_version").GetString());
         Assert.Equal(7, config.GetProperty("weather_fetch_count").GetInt32());
+        Assert.Equal((4_000_000_000, 1_500_000_000), (config.GetProperty("storage_total_bytes").GetInt64(),
+            config.GetProperty("storage_used_bytes").GetInt64()));
     }
 
     [Fact]

@@ -37,6 +37,7 @@ public sealed partial class DebugPage : Page
     private Action<byte[]>? _onHidDataSentForDebug;
     private Action<string>? _onHidSendErrorForDebug;
     private Action<string>? _onHidFirmwareVersionForDebug;
+    private Action? _onWeatherFetchCountChanged;
 
     // Debug page password (該需求需先輸入密碼才可進入 Debug 頁面).
     private const string DebugPagePassword = "<DEBUG_PAGE_PASSWORD>";
@@ -130,7 +131,7 @@ public sealed partial class DebugPage : Page
 
         // Debug 寫入天氣資料次數（僅供 Debug 頁面查看與手動重置）
         RefreshWeatherFetchCountDisplay();
-        AppStats.WeatherFetchCountChanged += () =>
+        _onWeatherFetchCountChanged = () =>
             DispatcherQueue.TryEnqueue(RefreshWeatherFetchCountDisplay);
 
         // Assigning Value raises ValueChanged when it differs, and the handler writes the same
@@ -192,6 +193,9 @@ public sealed partial class DebugPage : Page
 
         MainPage.HidReadyChanged -= OnHidReadyChanged;
         MainPage.HidReadyChanged += OnHidReadyChanged;
+
+        AppStats.WeatherFetchCountChanged -= _onWeatherFetchCountChanged;
+        AppStats.WeatherFetchCountChanged += _onWeatherFetchCountChanged;
     }
 
     private void DebugPage_HidEventsUnloaded(object sender, RoutedEventArgs e)
@@ -205,6 +209,7 @@ public sealed partial class DebugPage : Page
         App.Hid.SendError -= _onHidSendErrorForDebug!;
         App.Hid.FirmwareVersionReceived -= _onHidFirmwareVersionForDebug!;
         MainPage.HidReadyChanged -= OnHidReadyChanged;
+        AppStats.WeatherFetchCountChanged -= _onWeatherFetchCountChanged;
     }
 
     private async void DebugPage_Loaded(object sender, RoutedEventArgs e)

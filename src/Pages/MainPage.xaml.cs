@@ -1048,6 +1048,8 @@ namespace MELLEBEX.Pages
             })
             {
                 var innerGrid = new Grid { Tag = item };
+                // Feedback stays hidden until debug mode shows it (ShowFeedbackNavItem).
+                if (item == SidebarItem.Feedback) innerGrid.Visibility = Visibility.Collapsed;
                 innerGrid.Background = new SolidColorBrush(Colors.Transparent);
                 innerGrid.CornerRadius = new(8);
 

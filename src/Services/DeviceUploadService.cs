@@ -126,12 +126,14 @@ namespace MELLEBEX.Services
 
             try
             {
-                // Version and weather count are nested under "configurations" rather than sent at
-                // the top level.
+                // Version, storage and weather count are nested under "configurations" rather
+                // than sent at the top level.
                 var configurations = new Dictionary<string, object>
                 {
                     ["app_version"]              = payload.AppVersion,
                     ["device_firmware_version"]  = payload.FirmwareVersion,
+                    ["storage_total_bytes"]      = payload.StorageTotalBytes,
+                    ["storage_used_bytes"]       = payload.StorageUsedBytes,
                     ["weather_fetch_count"]      = payload.WeatherFetchCount,
                 };
 
