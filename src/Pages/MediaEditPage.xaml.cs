@@ -316,9 +316,11 @@ namespace MELLEBEX.Pages
 
             double newX = _handleStartX + e.Delta.Translation.X;
             // The gap of a handle plus the playhead line keeps the start handle left of the end
-            // handle, so the trim start stays below the trim end.
+            // handle, so the trim start stays below the trim end. A narrower track maps the handles
+            // closer than that gap, so the bound is kept at 0 or above: Math.Clamp throws when the
+            // minimum exceeds the maximum.
             double maxX = _handleEndX - (HandleW + PlayheadLineW);
-            _handleStartX = Math.Clamp(newX, 0, maxX);
+            _handleStartX = Math.Clamp(newX, 0, Math.Max(0, maxX));
 
             RefreshTrimUI();
             ShowTrimTooltip(true);
@@ -341,10 +343,11 @@ namespace MELLEBEX.Pages
                 BeginHandleDrag();
 
             double newX = _handleEndX + e.Delta.Translation.X;
-            // Keeps the end handle strictly right of the start handle and inside the track.
+            // Keeps the end handle strictly right of the start handle and inside the track; after
+            // a narrowing resize the track end wins, so Math.Clamp's bounds stay ordered.
             double minX = _handleStartX + HandleW + PlayheadLineW;
             double maxX = _trimTrackWidth - HandleW;
-            _handleEndX = Math.Clamp(newX, minX, maxX);
+            _handleEndX = Math.Clamp(newX, Math.Min(minX, maxX), maxX);
 
             RefreshTrimUI();
             ShowTrimTooltip(false);
@@ -442,9 +445,10 @@ namespace MELLEBEX.Pages
             if (!_isDraggingPlayhead) return;
 
             // The playhead moves only between the inner edges of the two handles, and that span
-            // maps linearly onto the trim range.
+            // maps linearly onto the trim range. A narrowing resize can bring the handles closer
+            // than the 3 px line; the span is then empty rather than reversed.
             var minX = _handleStartX + HandleW;
-            var maxX = _handleEndX - 3;
+            var maxX = Math.Max(minX, _handleEndX - 3);
             _playheadX = Math.Clamp(_playheadX + e.Delta.Translation.X, minX, maxX);
 
             Microsoft.UI.Xaml.Controls.Canvas.SetLeft(PlayheadHitArea, _playheadX - PlayheadCenterOffset);
@@ -739,7 +743,8 @@ namespace MELLEBEX.Pages
 
         private void Page_KeyDown(object sender, Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e)
         {
-            if (e.Key == Windows.System.VirtualKey.Escape) { Frame.GoBack(); e.Handled = true; }
+            // Escape acts as Cancel, so it too does nothing while Confirm's conversion runs.
+            if (e.Key == Windows.System.VirtualKey.Escape) { if (BtnCancel.IsEnabled) Frame.GoBack(); e.Handled = true; }
             if (e.Key == Windows.System.VirtualKey.Space && _isVideoMode)
             {
                 BtnPlayPause_Click(sender, e);
