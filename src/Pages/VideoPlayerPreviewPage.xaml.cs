@@ -344,8 +344,10 @@ namespace MELLEBEX.Pages
             {
                 await _owner.TriggerReEditAsync(item);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                // Shown on the list page, which reports the view model's ImportError.
+                _owner.ImportError = ex.Message;
             }
             finally
             {
