@@ -69,6 +69,7 @@ namespace MELLEBEX.Pages
         private bool _isDragging;
         private Point _dragStart;
         private Task<bool>? _dragShapeTask;
+        private DataPackageView? _dragShapeView;
         private bool _isDeleteDialogOpen;
 
         public MediaBrowserViewModel? ViewModel => _vm;
@@ -1322,10 +1323,14 @@ namespace MELLEBEX.Pages
                 {
                     var section = _vm!.Section;
                     var view = e.DataView;
-                    // Start evaluation on the first drag event only - subsequent
-                    // events reuse the cached task instead of re-reading the data package.
-                    if (_dragShapeTask == null)
+                    // Start evaluation on the first event of each drag - subsequent events of
+                    // the same drag (the same data view) reuse the cached task instead of
+                    // re-reading the data package.
+                    if (_dragShapeTask == null || !ReferenceEquals(_dragShapeView, view))
+                    {
                         _dragShapeTask = EvaluateDragShapeAsync(section, view);
+                        _dragShapeView = view;
+                    }
                     var evalTask = _dragShapeTask;
                     canAccept = await evalTask;
                 }
@@ -1359,16 +1364,19 @@ namespace MELLEBEX.Pages
 
         void Page_DragLeave(object sender, DragEventArgs e)
         {
-            // Only hide the highlight when the pointer actually exited the page bounds - a straight
-            // drag-leave fires every time a child control is entered.
+            // Only drop the cached shape when the pointer actually exited the page bounds - a
+            // straight drag-leave fires every time a child control is entered.
             var p = e.GetPosition(this);
-            // A position inside the page means the pointer only crossed into a child element. The
-            // cached shape and the overlay are kept so the next DragOver does not read the package
-            // again.
+            // A cancelled drag also leaves with the pointer inside the page, so the overlay is
+            // always hidden; after a crossing into a child the next DragEnter or DragOver shows it
+            // again from the cached shape.
+            OverlayDrop.Visibility = Visibility.Collapsed;
+            // A position inside the page means the pointer crossed into a child element (or the
+            // drag was cancelled there). The cached shape is kept so the next DragOver does not
+            // read the package again; a new drag brings a new data view and is evaluated anew.
             if (p.X >= 0 && p.Y >= 0 && p.X < ActualWidth && p.Y < ActualHeight) return;
 
             _dragShapeTask = null;
-            OverlayDrop.Visibility = Visibility.Collapsed;
         }
 
         async void Page_Drop(object sender, DragEventArgs e)
