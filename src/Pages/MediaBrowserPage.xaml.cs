@@ -160,9 +160,12 @@ namespace MELLEBEX.Pages
                 UpdateFromFilesButton(_vm.CanImport);
                 HideOverlayIfMounted();
                 // Returning by Back from the edit or video pages keeps the current list without a
-                // reload.
+                // reload; its cells are rebuilt, so the thumbnail loads that OnNavigatedFrom
+                // cancelled start again (loaded ones come from the cache).
                 if (e.NavigationMode != NavigationMode.Back)
                     _ = _vm.LoadFilesAsync();
+                else
+                    RebuildGrid();
                 return;
             }
 
