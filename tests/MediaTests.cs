@@ -95,6 +95,15 @@ public class MediaTests
 
         await Assert.ThrowsAsync<InvalidOperationException>(() =>
             VideoConverter.ConvertAsync(notAVideo, _dir, "keep", null, MediaEditOutputKind.Video));
+        // A clip damaged in its middle: ffmpeg writes its first frames, then gives up with an error.
+        var damaged = MakeClip("damaged.mp4", 2);
+        var bytes = File.ReadAllBytes(damaged);
+        Array.Fill(bytes, (byte)0x55, bytes.Length / 4, bytes.Length / 2);
+        File.WriteAllBytes(damaged, bytes);
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            VideoConverter.ConvertAsync(damaged, _dir, "keep", null, MediaEditOutputKind.Video));
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            VideoConverter.TrimConvertAsync(damaged, _dir, "keep", null, MediaEditOutputKind.Video, 0.5, 1.5));
 
         Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(existing));
         Assert.False(File.Exists(existing + ".tmp"));

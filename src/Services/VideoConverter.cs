@@ -192,9 +192,11 @@ namespace MELLEBEX.Services
                 await readTask;
 
                 int exitCode = proc.ExitCode;
+                // A failed run can leave a truncated but non-empty file, so the exit code is
+                // checked first; the existing clip is replaced only after both checks pass.
+                if (exitCode != 0)
+                    throw new InvalidOperationException($"FFmpeg trim failed (exit code {exitCode}).");
                 var fi = new FileInfo(tmpPath);
-                // Success is judged only by a non-empty output file; the existing clip is replaced
-                // only after this passes.
                 if (!fi.Exists || fi.Length == 0L)
                     throw new InvalidOperationException("FFmpeg trim 結果為空，放棄替換。");
 
@@ -409,6 +411,10 @@ namespace MELLEBEX.Services
                 }
 
                 int code = proc.ExitCode;
+                // A run that aborts partway leaves a truncated file, which ConvertAsync must not
+                // rename over the existing clip.
+                if (code != 0)
+                    throw new InvalidOperationException($"FFmpeg conversion failed (exit code {code}).");
             }
             catch (System.ComponentModel.Win32Exception)
             {
@@ -524,8 +530,13 @@ namespace MELLEBEX.Services
             {
                 // Determine source dimensions
                 var decoder = await Windows.Graphics.Imaging.BitmapDecoder.CreateAsync(fileStream);
-                uint srcW = decoder.PixelWidth, srcH = decoder.PixelHeight;
+                // Bounds apply after the EXIF turn, so the upright size is used; the decoder scales
+                // before turning, so a quarter-turned photo (a portrait phone shot) takes the scaled
+                // sides swapped.
+                uint srcW = decoder.OrientedPixelWidth, srcH = decoder.OrientedPixelHeight;
                 var transform = BuildBitmapTransform(srcW, srcH, cropRect, targetSize);
+                if (srcW != decoder.PixelWidth)
+                    (transform.ScaledWidth, transform.ScaledHeight) = (transform.ScaledHeight, transform.ScaledWidth);
 
                 return await TransformAndEncodeJpegAsync(decoder, transform, targetSize);
             }
