@@ -25,7 +25,7 @@ internal static class ImageHelpers
         var file = await StorageFile.GetFileFromPathAsync(imagePath);
         using var stream = await file.OpenReadAsync();
         var decoder = await BitmapDecoder.CreateAsync(stream);
-        var transform = MakeCenterFillTransform(decoder.PixelWidth, decoder.PixelHeight);
+        var transform = MakeCenterFillTransform(decoder.OrientedPixelWidth, decoder.OrientedPixelHeight);
         return await EncodeJpegAsync(decoder, transform);
     }
 
@@ -39,7 +39,7 @@ internal static class ImageHelpers
         // from the first byte.
         stream.Seek(0);
         var decoder = await BitmapDecoder.CreateAsync(stream);
-        var transform = MakeCenterFillTransform(decoder.PixelWidth, decoder.PixelHeight);
+        var transform = MakeCenterFillTransform(decoder.OrientedPixelWidth, decoder.OrientedPixelHeight);
         return await EncodeJpegAsync(decoder, transform);
     }
 
@@ -48,7 +48,7 @@ internal static class ImageHelpers
         var file = await StorageFile.GetFileFromPathAsync(imagePath);
         using var stream = await file.OpenReadAsync();
         var decoder = await BitmapDecoder.CreateAsync(stream);
-        var transform = MakeUserCropTransform(decoder.PixelWidth, decoder.PixelHeight, cropRect);
+        var transform = MakeUserCropTransform(decoder.OrientedPixelWidth, decoder.OrientedPixelHeight, cropRect);
         return await EncodeJpegAsync(decoder, transform);
     }
 
@@ -88,7 +88,7 @@ internal static class ImageHelpers
     /// <summary>
     /// Scale the whole image so that the crop rect maps to 360×360:
     ///   scale = 360 / cropRect.Width  (equivalently 360 / cropRect.Height for 1:1)
-    /// All coordinates are in the source image's pixel space.
+    /// All coordinates are in the source image's upright (EXIF-oriented) pixel space.
     /// </summary>
     private static BitmapTransform MakeUserCropTransform(uint srcW, uint srcH, RectangleF cr)
     {
@@ -127,11 +127,15 @@ internal static class ImageHelpers
     // ---------------------------------------------------------------------------
     private static async Task<byte[]> EncodeJpegAsync(BitmapDecoder decoder, BitmapTransform transform)
     {
-        // Only the scale is handed to the decoder; Bounds are applied by the row copy below.
+        // Only the scale is handed to the decoder; Bounds are applied by the row copy below. The
+        // transform is in upright sizes, but the decoder scales before it applies the EXIF turn, so
+        // a quarter-turned photo (a portrait phone shot) gets the sides swapped; the buffer then
+        // comes back upright, ScaledWidth pixels wide.
+        bool quarterTurn = decoder.OrientedPixelWidth != decoder.PixelWidth;
         var transformWithMode = new BitmapTransform
         {
-            ScaledWidth = transform.ScaledWidth,
-            ScaledHeight = transform.ScaledHeight,
+            ScaledWidth = quarterTurn ? transform.ScaledHeight : transform.ScaledWidth,
+            ScaledHeight = quarterTurn ? transform.ScaledWidth : transform.ScaledHeight,
         };
         var pixelData = await decoder.GetPixelDataAsync(
             BitmapPixelFormat.Bgra8,
