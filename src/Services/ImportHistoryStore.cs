@@ -56,11 +56,10 @@ namespace MELLEBEX.Services
                     Path.GetFileNameWithoutExtension(destinationName) + "." + ext);
                 try
                 {
-                    // File.Move throws when the target exists, so any older original is deleted
-                    // first.
-                    if (File.Exists(newPath)) File.Delete(newPath);
+                    // The move overwrites an older original in place, so a move that fails
+                    // leaves that original where the record still points.
                     if (hasVideoMove)
-                        File.Move(originalFilePath!, newPath);
+                        File.Move(originalFilePath!, newPath, overwrite: true);
                     else
                         File.WriteAllBytes(newPath, originalData!);
                     // Updated only after success. If the write fails, the record keeps the

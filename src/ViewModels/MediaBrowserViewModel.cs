@@ -42,6 +42,9 @@ public sealed class MediaBrowserViewModel : ViewModelBase
     // Debounces the watcher so a create+rename of the same file coalesces into
     // a single reload instead of racing two overlapping rebuilds.
     private CancellationTokenSource? _reloadDebounceCts;
+    // Items, the selection and _loadCts belong to the thread that created the view model (the
+    // page's UI thread); reloads asked for from other threads are posted back to it.
+    private readonly SynchronizationContext? _uiContext = SynchronizationContext.Current;
     public string? DeviceFolder => Section.GetDeviceFolder();
 
     public string PageTitle => Section.GetDisplayName(_resourceLoader) + _resourceLoader.GetString("Management");
@@ -164,7 +167,7 @@ public sealed class MediaBrowserViewModel : ViewModelBase
                 // The watcher is restarted first so that it points at the new folder before the
                 // reload lists it.
                 RestartWatcher();
-                _ = LoadFilesAsync();
+                ReloadOnUiThread();
             }
         };
 
@@ -236,8 +239,14 @@ public sealed class MediaBrowserViewModel : ViewModelBase
         _ = Task.Delay(400, token).ContinueWith(_ =>
         {
             if (token.IsCancellationRequested) return;
-            _ = LoadFilesAsync();
+            ReloadOnUiThread();
         }, TaskScheduler.Default);
+    }
+
+    private void ReloadOnUiThread()
+    {
+        if (_uiContext == null || SynchronizationContext.Current == _uiContext) _ = LoadFilesAsync();
+        else _uiContext.Post(_ => _ = LoadFilesAsync(), null);
     }
 
     // -------------------------------------------------------------------------
@@ -269,7 +278,12 @@ public sealed class MediaBrowserViewModel : ViewModelBase
             // the app while the collection is being built.
             files = await Task.Run(() => _usb.ListFiles(deviceFolder), token);
         }
-        catch { return; }
+        catch (Exception ex)
+        {
+            // A device that can't be listed is reported, not shown as an empty folder.
+            if (!token.IsCancellationRequested) ImportError = ex.Message;
+            return;
+        }
 
         // Each await can let a newer load clear and refill Items. Returning on cancellation keeps
         // this enumeration from appending stale tiles to the newer list.
@@ -481,16 +495,17 @@ public sealed class MediaBrowserViewModel : ViewModelBase
             // momentary handle on a freshly-imported file.
             bool deleted = false;
             // There are at most three attempts, with 200 ms between them, for IO or access errors.
-            // The third failure falls to the bare catch, which ends the loop. A file that is
-            // already gone counts as deleted.
+            // The third failure, or any other error, falls to the last catch, which reports it and
+            // ends the loop; the file's record is then kept. A file that is already gone counts as
+            // deleted.
             for (int attempt = 0; attempt < 3 && !deleted; attempt++)
             {
                 try { if (File.Exists(path)) File.Delete(path); deleted = true; }
                 catch (IOException) when (attempt < 2) { await Task.Delay(200); }
                 catch (UnauthorizedAccessException) when (attempt < 2) { await Task.Delay(200); }
-                catch { deleted = true; break; }
+                catch (Exception ex) { ImportError = ex.Message; break; }
             }
-            _history.RemoveRecord(name, folder);
+            if (deleted) _history.RemoveRecord(name, folder);
         }
         _selectedPaths.Clear();
         OnPropertyChanged(nameof(SelectedCount));
@@ -576,7 +591,8 @@ public sealed class MediaBrowserViewModel : ViewModelBase
                 ImportError = string.Format(GetLocalizedString("MediaBrowser_ImportErrorMultiple", "{0} image(s) could not be imported."), fail);
             ScheduleDeviceCleanup();
             _usb.NotifyStorageChanged();
-            await LoadFilesAsync();
+            // The page runs batch imports on the thread pool, so the reload is posted back.
+            ReloadOnUiThread();
             return;
         }
 
@@ -668,7 +684,8 @@ public sealed class MediaBrowserViewModel : ViewModelBase
                 ImportError = string.Format(GetLocalizedString("MediaBrowser_ImportErrorMultiple", "{0} image(s) could not be imported."), fail);
             ScheduleDeviceCleanup();
             _usb.NotifyStorageChanged();
-            await LoadFilesAsync();
+            // The page runs batch imports on the thread pool, so the reload is posted back.
+            ReloadOnUiThread();
             return;
         }
 
@@ -708,11 +725,13 @@ public sealed class MediaBrowserViewModel : ViewModelBase
 
             PendingMediaEdit = new MediaEditRequest
             {
-                FrameImagePath = string.Empty,
+                // The editor shows and the crop reads the picked file itself; its bytes are also
+                // kept as the local original.
+                FrameImagePath = first.FilePath,
                 OriginalData = data,
                 OriginalExtension = ext,
                 Title = EditTitleFor(false),
-                SourcePath = string.Empty,
+                SourcePath = first.FilePath,
                 SourceBookmark = null,
                 IsTempFile = false,
                 OutputKind = outputKind,
