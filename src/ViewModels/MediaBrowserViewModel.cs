@@ -472,7 +472,13 @@ public sealed class MediaBrowserViewModel : ViewModelBase
             // Selection is keyed by FilePath; a rename orphans the old key and
             // the tile silently drops out of "selected". Carry the selection across.
             if (_selectedPaths.Remove(item.FilePath)) _selectedPaths.Add(newPath);
+            var selected = _selectedPaths.ToList();
             _ = LoadFilesAsync();
+            // The reload clears the selection before its first await; it is put back, so the
+            // rebuilt tiles show it.
+            foreach (var p in selected) _selectedPaths.Add(p);
+            OnPropertyChanged(nameof(SelectedCount));
+            OnPropertyChanged(nameof(HasSelection));
         }
         catch (Exception ex)
         {
