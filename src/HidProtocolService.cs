@@ -56,6 +56,10 @@ public sealed partial class HidProtocolService : IDisposable
     public const ushort TargetVid = 0x1B3F;
     public const ushort TargetPid = 0x880F;
 
+    public HidProtocolService()
+    {
+    }
+
     // --- Delay (ms) between the weather groups of one push, clamped to 0..5000 ---
     private int _weatherPacketDelayMs = AppConfig.WeatherPacketDelayMs;
     public int WeatherPacketDelayMs

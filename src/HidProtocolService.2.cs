@@ -1,8 +1,0 @@
-namespace MELLEBEX;
-
-public sealed partial class HidProtocolService
-{
-    public HidProtocolService()
-    {
-    }
-}
