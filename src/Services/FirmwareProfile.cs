@@ -1,5 +1,3 @@
-using MELLEBEX.Services;
-
 namespace MELLEBEX.Services;
 
 /// <summary>
