@@ -26,13 +26,13 @@ namespace MELLEBEX.Pages
             // this page's dispatcher.
             _vm.PropertyChanged += (_, _) => DispatcherQueue.TryEnqueue(Refresh);
 
-            Loaded += FirmwareDashboardPage_Loaded;
-            Unloaded += FirmwareDashboardPage_Unloaded;
+            Loaded += DevicePage_Loaded;
+            Unloaded += DevicePage_Unloaded;
 
             Refresh();
         }
 
-        private void FirmwareDashboardPage_Loaded(object sender, RoutedEventArgs e)
+        private void DevicePage_Loaded(object sender, RoutedEventArgs e)
         {
             // Removing before adding keeps a repeated Loaded from subscribing twice.
             // HidReadyChanged and DeviceFirmwareUpdateAvailabilityChanged are static, and Unloaded
@@ -71,7 +71,7 @@ namespace MELLEBEX.Pages
             }
         }
 
-        private void FirmwareDashboardPage_Unloaded(object sender, RoutedEventArgs e)
+        private void DevicePage_Unloaded(object sender, RoutedEventArgs e)
         {
             App.Hid.FirmwareVersionReceived                        -= Hid_FirmwareVersionReceived;
             MainPage.HidReadyChanged                               -= OnHidReadyChanged;
@@ -354,7 +354,7 @@ namespace MELLEBEX.Pages
 
         private async Task RunFirmwareUpdateFlowAsync(MainPage mainPage)
         {
-            var vid = AuthManager.Instance.Token ?? "";
+            var token = AuthManager.Instance.Token ?? "";
             var cts = new CancellationTokenSource();
             var isV3Flow = FirmwareProfile.IsV3;
             // For V3 firmware the reboot prompt is suppressed and the verified-success text is
@@ -369,7 +369,7 @@ namespace MELLEBEX.Pages
             {
                 await FirmwareUpdateService.Instance.RunFirmwareUpdateAsync(
                     "MELLEBEX",
-                    vid,
+                    token,
                     progress,
                     entry =>
                     {
@@ -458,7 +458,7 @@ namespace MELLEBEX.Pages
 
         private async Task RunRecoveryFlowAsync(MainPage mainPage)
         {
-            var vid = AuthManager.Instance.Token ?? "";
+            var token = AuthManager.Instance.Token ?? "";
             var cts = new CancellationTokenSource();
 
             var isV3Flow = FirmwareProfile.IsV3;
@@ -471,7 +471,7 @@ namespace MELLEBEX.Pages
             {
                 await FirmwareUpdateService.Instance.RunRecoveryAsync(
                     "MELLEBEX",
-                    vid,
+                    token,
                     progress,
                     entry =>
                     {
