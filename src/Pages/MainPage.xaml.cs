@@ -45,7 +45,7 @@ namespace MELLEBEX.Pages
         private CancellationTokenSource? _storageAckCts;
         private const int StorageAckTimeoutMs = 3000;
         private readonly MainViewModel _vm = new();
-        private readonly DeviceViewModel _storageVm = new();
+        private readonly DeviceViewModel _deviceVm = new();
         private int _debugTapCount;
         private const int DebugTapTarget = 6;
         private const double DisabledOpacity = 0.3;
@@ -154,7 +154,7 @@ namespace MELLEBEX.Pages
             };
 
             // Property changes may arrive off the UI thread, so the refresh is marshalled.
-            _storageVm.PropertyChanged += (_, _) =>
+            _deviceVm.PropertyChanged += (_, _) =>
                 DispatcherQueue.TryEnqueue(RefreshSidebarStorage);
             App.Hid.FirmwareVersionReceived += _ =>
                 DispatcherQueue.TryEnqueue(() =>
@@ -445,20 +445,20 @@ namespace MELLEBEX.Pages
         {
             ToastTitleLabel.Text = title
                 ?? _resourceLoader.GetString("ToastTitleLabel_Text");
-            var devModel = FirmwareProfile.IsLegacy;
-            ToastSubtitleLabel.Visibility = devModel ? Visibility.Visible : Visibility.Collapsed;
-            CenterToastSubtitleLabel.Visibility = devModel ? Visibility.Visible : Visibility.Collapsed;
+            var isLegacy = FirmwareProfile.IsLegacy;
+            ToastSubtitleLabel.Visibility = isLegacy ? Visibility.Visible : Visibility.Collapsed;
+            CenterToastSubtitleLabel.Visibility = isLegacy ? Visibility.Visible : Visibility.Collapsed;
 
-            CenterToastImage.Visibility = devModel ? Visibility.Visible : Visibility.Collapsed;
+            CenterToastImage.Visibility = isLegacy ? Visibility.Visible : Visibility.Collapsed;
 
-            if (devModel)
+            if (isLegacy)
             {
                 ToastSubtitleLabel.Text = subtitle
                     ?? _resourceLoader.GetString("CenterToastSubtitleLabel_Text");
             }
             CenterToastTitleLabel.Text = title
                 ?? _resourceLoader.GetString("CenterToastTitleLabel_Text");
-            if (devModel)
+            if (isLegacy)
             {
                 CenterToastSubtitleLabel.Text = subtitle
                     ?? _resourceLoader.GetString("CenterToastSubtitleLabel_Text");
@@ -1272,10 +1272,10 @@ namespace MELLEBEX.Pages
         {
             if (sender is Grid g && g.Tag is SidebarItem item)
             {
-                var devModel = FirmwareProfile.IsLegacy;
+                var isLegacy = FirmwareProfile.IsLegacy;
                 // Applies only to legacy firmware with the device check on and USB connected. The
                 // flag lets a later HID connection close this alert.
-                if (devModel && item is SidebarItem.Weather or SidebarItem.Device && IsMediaSyncBlocking())
+                if (isLegacy && item is SidebarItem.Weather or SidebarItem.Device && IsMediaSyncBlocking())
                 {
                     _mediaSyncBlockAlertVisible = true;
                     ShowPushScreenAlert();
@@ -1641,8 +1641,8 @@ namespace MELLEBEX.Pages
                     return false;
                 }
                 _lastFirmwareCheckAttemptAt = DateTime.UtcNow;
-                await _storageVm.CheckForUpdateAsync();
-                DeviceFirmwareUpdateAvailable = _storageVm.UpdateAvailable.GetValueOrDefault();
+                await _deviceVm.CheckForUpdateAsync();
+                DeviceFirmwareUpdateAvailable = _deviceVm.UpdateAvailable.GetValueOrDefault();
                 return true;
             }
             finally { _firmwareVersionCheckGate.Release(); }
@@ -1879,25 +1879,25 @@ namespace MELLEBEX.Pages
 
         void RefreshSidebarStorage()
         {
-            var show = _storageVm.IsConnected && _storageVm.HasMountPoint;
+            var show = _deviceVm.IsConnected && _deviceVm.HasMountPoint;
             SidebarStorageWidget.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
             if (!show) return;
 
             var fmt = _resourceLoader.GetString("SidebarTotalFormat");
             SidebarTotalLabel.Text = string.IsNullOrEmpty(fmt)
-                ? _storageVm.AvailableFormatted + " free of " + _storageVm.TotalFormatted
-                : string.Format(fmt, _storageVm.AvailableFormatted, _storageVm.TotalFormatted);
+                ? _deviceVm.AvailableFormatted + " free of " + _deviceVm.TotalFormatted
+                : string.Format(fmt, _deviceVm.AvailableFormatted, _deviceVm.TotalFormatted);
 
             // Example: a 216 px host at 0.75 used gives a 162 px fill. Above 0.9 used the fill
             // turns red. The format takes {0} available and {1} total.
-            var barW = SidebarStorageBarHost.ActualWidth * _storageVm.UsedFraction;
+            var barW = SidebarStorageBarHost.ActualWidth * _deviceVm.UsedFraction;
             SidebarStorageBarFill.Width = barW > 0 ? barW : 0;
-            SidebarStorageBarFill.Background = _storageVm.UsedFraction > 0.9
+            SidebarStorageBarFill.Background = _deviceVm.UsedFraction > 0.9
                 ? new SolidColorBrush(Colors.Red)
                 : new SolidColorBrush(Windows.UI.Color.FromArgb(255, 255, 140, 0));
         }
 
-        void LogoutBtn_Tapped(object sender, TappedRoutedEventArgs e)
+        void LogoutPanel_Tapped(object sender, TappedRoutedEventArgs e)
         {
             var imagePath = "ms-appx:///Assets/alert_warning.png";
             var message = _resourceLoader.GetString("LogoutConfirmMessage/Text");
