@@ -1077,7 +1077,7 @@ namespace MELLEBEX.Pages
                 FrameworkElement iconElement;
                 if (imagePath != null)
                 {
-                    var imgIcon = new BitmapIcon
+                    iconElement = new BitmapIcon
                     {
                         UriSource = new Uri(imagePath),
                         ShowAsMonochrome = true,
@@ -1085,11 +1085,10 @@ namespace MELLEBEX.Pages
                         Width = 20,
                         Height = 20
                     };
-                    iconElement = imgIcon;
                 }
                 else
                 {
-                    var fontIcon = new FontIcon
+                    iconElement = new FontIcon
                     {
                         Glyph = item.GetIcon(),
                         FontSize = 16,
@@ -1098,7 +1097,6 @@ namespace MELLEBEX.Pages
                         Height = 20,
                         HorizontalAlignment = HorizontalAlignment.Center
                     };
-                    iconElement = fontIcon;
                 }
 
                 var label = new TextBlock
@@ -1613,12 +1611,11 @@ namespace MELLEBEX.Pages
         /// </summary>
         void ScheduleNextDailyCheck()
         {
-            var interval = DailyCheckInterval;
             _dailyCheckTimer?.Dispose();
             _dailyCheckTimer = new Timer(_ =>
             {
                 DispatcherQueue.TryEnqueue(async () => await RunDailyScheduledCheckAsync());
-            }, null, interval, Timeout.InfiniteTimeSpan);
+            }, null, DailyCheckInterval, Timeout.InfiniteTimeSpan);
         }
 
         /// <summary>
