@@ -413,11 +413,11 @@ public sealed partial class DebugPage : Page
             return;
         }
         // Combo index 0–2 maps to Home Type 1–3. With no selection (-1) the value would be 0.
-        byte idx = (byte)((ComboSwitchHomeType.SelectedIndex) + 1);
-        TxtSwitchStatus.Text = $"已送出 ask（Home Type = {idx}），等待 return…";
+        byte homeType = (byte)((ComboSwitchHomeType.SelectedIndex) + 1);
+        TxtSwitchStatus.Text = $"已送出 ask（Home Type = {homeType}），等待 return…";
         TxtSwitchStatus.Foreground = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 0x88, 0x88, 0x88));
-        AppendLog("CMD", $"Switch Home Type (0x{ProtoTypeSwitchHome:X2}) ask → 5A 04 {ProtoTypeSwitchHome:X2} {idx:X2}");
-        await App.Hid.SendSwitchHomeTypeAsync(idx);
+        AppendLog("CMD", $"Switch Home Type (0x{ProtoTypeSwitchHome:X2}) ask → 5A 04 {ProtoTypeSwitchHome:X2} {homeType:X2}");
+        await App.Hid.SendSwitchHomeTypeAsync(homeType);
     }
 
     /// <summary>
@@ -911,7 +911,7 @@ public sealed partial class DebugPage : Page
         byte type = data[3];
         byte status = data[4];
 
-        if (head != 0x5A) return;
+        if (head != ProtoHead) return;
         if (status != 0x01) return; // not 成功
 
         string? cmdName = type switch
