@@ -259,11 +259,11 @@ public sealed partial class HidProtocolService : IDisposable
 
             if (cmd == 0x07 && status == 0x01 && data.Length >= start + 7)
             {
-                int calcStart = start + 7;
+                int stateStart = start + 7;
                 // State bytes run from start+7 up to start+unitLen, capped by the read length. For
                 // example, start=1 and unitLen=10 give bytes 8..10.
-                int calcEnd = Math.Min(data.Length, start + unitLen);
-                byte[] state = calcEnd > calcStart ? data[calcStart..calcEnd] : Array.Empty<byte>();
+                int stateEnd = Math.Min(data.Length, start + unitLen);
+                byte[] state = stateEnd > stateStart ? data[stateStart..stateEnd] : Array.Empty<byte>();
                 var info = new HomeTypeInfo(data[start + 4], data[start + 5], data[start + 6], state);
                 LogMessage?.Invoke($"Polling return: Disk={info.Disk}, HomeType={info.HomeType}, HomeTotal={info.HomeTotal}");
                 _pollTcs?.TrySetResult(info);
