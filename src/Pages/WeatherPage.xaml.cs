@@ -355,7 +355,7 @@ namespace MELLEBEX.Pages
             }
 
             _vm.SearchText = text;
-            _vm.ImportError_Clear();
+            _vm.ClearImportError();
         }
 
         /// <summary>
@@ -370,7 +370,7 @@ namespace MELLEBEX.Pages
             if (string.IsNullOrEmpty(text)) return;
 
             _debounceTimer.Stop();
-            _vm.ImportError_Clear();
+            _vm.ClearImportError();
             _vm.SearchText = text;
         }
         #endregion

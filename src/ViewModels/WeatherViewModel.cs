@@ -76,7 +76,7 @@ public class WeatherViewModel : ViewModelBase
 
     public ICommand ClearSearchCommand { get; }
 
-    public void ImportError_Clear() => _service.ImportError = null;
+    public void ClearImportError() => _service.ImportError = null;
 
     public Task InitialiseAsync() => _service.InitialiseAsync();
 
