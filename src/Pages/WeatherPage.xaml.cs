@@ -262,7 +262,7 @@ namespace MELLEBEX.Pages
         private void OnHidConnectionChanged(bool connected)
         {
             AppendHidLog(connected
-                ? $"HID connected (VID:{0x1B3F:X4} PID:{0x880F:X4})"
+                ? $"HID connected (VID:{HidProtocolService.TargetVid:X4} PID:{HidProtocolService.TargetPid:X4})"
                 : "HID disconnected");
 
             bool wasConnected = _vm.IsDeviceConnected;
