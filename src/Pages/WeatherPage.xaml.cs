@@ -825,7 +825,6 @@ namespace MELLEBEX.Pages
 
             foreach (var suggestion in _vm.Suggestions)
             {
-                var sug = suggestion;
                 var btn = new Button
                 {
                     HorizontalAlignment = HorizontalAlignment.Stretch,
@@ -835,7 +834,7 @@ namespace MELLEBEX.Pages
                     Padding = new Thickness(16, 10, 16, 10),
                     Content = new TextBlock
                     {
-                        Text = sug.DisplayName,
+                        Text = suggestion.DisplayName,
                         FontSize = 13,
                         Foreground = new SolidColorBrush(Microsoft.UI.Colors.White)
                     }
@@ -850,7 +849,7 @@ namespace MELLEBEX.Pages
                     // Clearing the text runs the empty-text path of TxtSearch_TextChanged, which
                     // clears the search and hides the suggestions.
                     TxtSearch.Text = string.Empty;
-                    await _vm.SelectSuggestionAsync(sug);
+                    await _vm.SelectSuggestionAsync(suggestion);
                 };
                 SuggestionsList.Children.Add(btn);
             }
