@@ -198,16 +198,16 @@ namespace MELLEBEX.Services
         {
             var a = r.Address;
             if (a == null || a.Count == 0) return ToEnglishOnly(r.DisplayName);
-            static string? sr(string[] keys, ref Dictionary<string, string>? a)
+            static string? FirstLatinValue(string[] keys, ref Dictionary<string, string>? a)
             {
                 foreach (var k in keys)
                     if (a!.TryGetValue(k, out var v) && !string.IsNullOrWhiteSpace(v) && !ContainsNonLatinLetter(v))
                         return v.Trim();
                 return null;
             }
-            var area    = sr(new[] { "city", "town", "village", "municipality",
+            var area    = FirstLatinValue(new[] { "city", "town", "village", "municipality",
                                       "state", "province", "region", "state_district", "county" }, ref a);
-            var country = sr(new[] { "country" }, ref a);
+            var country = FirstLatinValue(new[] { "country" }, ref a);
             var parts = new List<string>();
             if (area is not null) parts.Add(area);
             if (country is not null && !parts.Contains(country, StringComparer.OrdinalIgnoreCase)) parts.Add(country);
@@ -357,8 +357,8 @@ namespace MELLEBEX.Services
             string[] order;
             if (lang == "zh")
             {
-                var q = ui.Name;
-                order = (q.Contains("TW") || q.Contains("HK") || q.Contains("MO") || q.Contains("Hant"))
+                var uiName = ui.Name;
+                order = (uiName.Contains("TW") || uiName.Contains("HK") || uiName.Contains("MO") || uiName.Contains("Hant"))
                     ? new[] { "name:zh-Hant", "name:zh-TW", "name:zh", "name:zh-Hans" }
                     : new[] { "name:zh-Hans", "name:zh", "name:zh-Hant" };
             }
