@@ -390,9 +390,9 @@ namespace MELLEBEX.Pages
 
         private void UpdateActionButtons()
         {
-            var has = _selectedTheme != _savedTheme;
-            CancelButton.Visibility = has ? Visibility.Visible : Visibility.Collapsed;
-            SaveButton.Visibility = has ? Visibility.Visible : Visibility.Collapsed;
+            var hasUnsavedPick = _selectedTheme != _savedTheme;
+            CancelButton.Visibility = hasUnsavedPick ? Visibility.Visible : Visibility.Collapsed;
+            SaveButton.Visibility = hasUnsavedPick ? Visibility.Visible : Visibility.Collapsed;
         }
 
         private void SetCard(Border card, TextBlock label, RadioButton radio, string theme)
