@@ -262,7 +262,7 @@ namespace MELLEBEX.Pages
         private void OnHidConnectionChanged(bool connected)
         {
             AppendHidLog(connected
-                ? $"HID connected (VID:{0x1B3F:X4} PID:{0x880F:X4})"
+                ? $"HID connected (VID:{HidProtocolService.TargetVid:X4} PID:{HidProtocolService.TargetPid:X4})"
                 : "HID disconnected");
 
             bool wasConnected = _vm.IsDeviceConnected;
@@ -355,7 +355,7 @@ namespace MELLEBEX.Pages
             }
 
             _vm.SearchText = text;
-            _vm.ImportError_Clear();
+            _vm.ClearImportError();
         }
 
         /// <summary>
@@ -370,7 +370,7 @@ namespace MELLEBEX.Pages
             if (string.IsNullOrEmpty(text)) return;
 
             _debounceTimer.Stop();
-            _vm.ImportError_Clear();
+            _vm.ClearImportError();
             _vm.SearchText = text;
         }
         #endregion
@@ -825,7 +825,6 @@ namespace MELLEBEX.Pages
 
             foreach (var suggestion in _vm.Suggestions)
             {
-                var sug = suggestion;
                 var btn = new Button
                 {
                     HorizontalAlignment = HorizontalAlignment.Stretch,
@@ -835,7 +834,7 @@ namespace MELLEBEX.Pages
                     Padding = new Thickness(16, 10, 16, 10),
                     Content = new TextBlock
                     {
-                        Text = sug.DisplayName,
+                        Text = suggestion.DisplayName,
                         FontSize = 13,
                         Foreground = new SolidColorBrush(Microsoft.UI.Colors.White)
                     }
@@ -850,7 +849,7 @@ namespace MELLEBEX.Pages
                     // Clearing the text runs the empty-text path of TxtSearch_TextChanged, which
                     // clears the search and hides the suggestions.
                     TxtSearch.Text = string.Empty;
-                    await _vm.SelectSuggestionAsync(sug);
+                    await _vm.SelectSuggestionAsync(suggestion);
                 };
                 SuggestionsList.Children.Add(btn);
             }
