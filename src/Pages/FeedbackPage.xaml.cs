@@ -49,7 +49,7 @@ public sealed partial class FeedbackPage : Page
     /// </summary>
     private static List<(string Name, string Pattern)> AttachmentFileFilters => new()
     {
-        ((string)_resourceLoader.GetString("FeedbackPage_AttachmentFileFilterName"), "*.jpg;*.jpeg;*.png"),
+        (_resourceLoader.GetString("FeedbackPage_AttachmentFileFilterName"), "*.jpg;*.jpeg;*.png"),
     };
 
     private readonly List<string> _attachedFilePaths = new();
@@ -296,7 +296,7 @@ public sealed partial class FeedbackPage : Page
 
         var deleteLabel = new TextBlock
         {
-            Text = ((string)_resourceLoader.GetString("FeedbackPage_DeleteLabel")),
+            Text = _resourceLoader.GetString("FeedbackPage_DeleteLabel"),
             FontSize = 11,
             Foreground = new SolidColorBrush(Microsoft.UI.Colors.White),
             HorizontalAlignment = HorizontalAlignment.Center,
@@ -348,7 +348,7 @@ public sealed partial class FeedbackPage : Page
         });
         stack.Children.Add(new TextBlock
         {
-            Text = ((string)_resourceLoader.GetString("FeedbackPage_UploadImageLabel")),
+            Text = _resourceLoader.GetString("FeedbackPage_UploadImageLabel"),
             FontSize = 11,
             Foreground = new SolidColorBrush(Color.FromArgb(128, 255, 255, 255)),
             HorizontalAlignment = HorizontalAlignment.Center,
@@ -376,8 +376,8 @@ public sealed partial class FeedbackPage : Page
         {
             ShowAlert(
                 "ms-appx:///Assets/alert_information.png",
-                (string)_resourceLoader.GetString("FeedbackPage_NotLoggedIn"),
-                (string)_resourceLoader.GetString("FeedbackPage_ConfirmButtonText"));
+                _resourceLoader.GetString("FeedbackPage_NotLoggedIn"),
+                _resourceLoader.GetString("FeedbackPage_ConfirmButtonText"));
             return;
         }
 
@@ -419,22 +419,22 @@ public sealed partial class FeedbackPage : Page
 
             ShowAlert(
                 "ms-appx:///Assets/alert_information.png",
-                (string)_resourceLoader.GetString("FeedbackPage_SubmitSuccess"),
-                (string)_resourceLoader.GetString("FeedbackPage_ConfirmButtonText"));
+                _resourceLoader.GetString("FeedbackPage_SubmitSuccess"),
+                _resourceLoader.GetString("FeedbackPage_ConfirmButtonText"));
         }
         catch (FeedbackApiException ex)
         {
             ShowAlert(
                 "ms-appx:///Assets/alert_information.png",
                 BuildErrorMessage(ex),
-                (string)_resourceLoader.GetString("FeedbackPage_ConfirmButtonText"));
+                _resourceLoader.GetString("FeedbackPage_ConfirmButtonText"));
         }
         catch (Exception)
         {
             ShowAlert(
                 "ms-appx:///Assets/alert_information.png",
-                (string)_resourceLoader.GetString("FeedbackPage_UnexpectedError"),
-                (string)_resourceLoader.GetString("FeedbackPage_ConfirmButtonText"));
+                _resourceLoader.GetString("FeedbackPage_UnexpectedError"),
+                _resourceLoader.GetString("FeedbackPage_ConfirmButtonText"));
         }
         finally
         {
@@ -450,16 +450,16 @@ public sealed partial class FeedbackPage : Page
         // Checked first, so an expired session wins over the timeout and field-error messages.
         if (ex.StatusCode == 401)
         {
-            return (string)_resourceLoader.GetString("FeedbackPage_SessionExpired");
+            return _resourceLoader.GetString("FeedbackPage_SessionExpired");
         }
 
         // A timeout is recognised only by this exact message text.
         if (ex.Message == "FEEDBACK_SUBMIT_TIMEOUT")
         {
-            return (string)_resourceLoader.GetString("FeedbackPage_SubmitTimeout");
+            return _resourceLoader.GetString("FeedbackPage_SubmitTimeout");
         }
 
-        var prefix = (string)_resourceLoader.GetString("FeedbackPage_SubmitFailedPrefix");
+        var prefix = _resourceLoader.GetString("FeedbackPage_SubmitFailedPrefix");
         // Field errors are shown one per line under the prefix. Otherwise the exception message
         // follows the prefix directly, with no separator.
         if (ex.FieldErrors is { Count: > 0 })
