@@ -273,7 +273,7 @@ public static class FeedbackApiClient
             var originalWidth = decoder.PixelWidth;
             var originalHeight = decoder.PixelHeight;
 
-            byte[]? lastCompressed = null;
+            byte[]? smallestCompressed = null;
 
             // Scale is the outer loop, so every quality step is tried at full size before the
             // image is shrunk. That is at most 4 × 6 = 24 encodings, and the first result that
@@ -287,9 +287,9 @@ public static class FeedbackApiClient
 
                     // Keeps the smallest encoding seen. It is only used to report the best size
                     // reached when nothing fits.
-                    if (lastCompressed == null || compressed.Length < lastCompressed.Length)
+                    if (smallestCompressed == null || compressed.Length < smallestCompressed.Length)
                     {
-                        lastCompressed = compressed;
+                        smallestCompressed = compressed;
                     }
 
                     if (compressed.Length <= MaxImageBytes)
@@ -307,7 +307,7 @@ public static class FeedbackApiClient
 
             AppFileLogger.Write("ERROR",
                 $"  {fileName} 已嘗試所有壓縮梯度仍超過 5MB" +
-                $"（最小可壓到 {(lastCompressed?.Length ?? 0) / 1024.0 / 1024.0:F2} MB），取消送出。");
+                $"（最小可壓到 {(smallestCompressed?.Length ?? 0) / 1024.0 / 1024.0:F2} MB），取消送出。");
 
             throw new FeedbackApiException(
                 400,
