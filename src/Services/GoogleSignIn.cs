@@ -67,15 +67,15 @@ namespace MELLEBEX.Services
 
             // The same redirect URI string must appear in the auth URL and in the token exchange,
             // or Google rejects the code.
-            var broker = WebAuthenticationBroker.GetCurrentApplicationCallbackUri();
-            string redirectUri = broker.AbsoluteUri;
+            var callbackUri = WebAuthenticationBroker.GetCurrentApplicationCallbackUri();
+            string redirectUri = callbackUri.AbsoluteUri;
             // The verifier stays in memory. Only its challenge goes into the browser URL, and the
             // verifier itself is sent only with the token request.
             string verifier = MakeCodeVerifier();
             string challenge = MakeCodeChallenge(verifier);
             string authUrl = BuildAuthUrl(redirectUri, challenge);
 
-            var op = WebAuthenticationBroker.AuthenticateAsync(WebAuthenticationOptions.None, new Uri(authUrl), broker);
+            var op = WebAuthenticationBroker.AuthenticateAsync(WebAuthenticationOptions.None, new Uri(authUrl), callbackUri);
             ((SignInHelper.IInitializeWithWindow)(object)op).Initialize(_hwnd);
             var result = await op.AsTask(cancellationToken).ConfigureAwait(false);
 
