@@ -320,13 +320,13 @@ namespace MELLEBEX.Pages
         {
             // The value is read from whichever box is currently visible. The two boxes hold the
             // same text anyway, because of the mirroring.
-            var np = _newPasswordVisible ? TxtNewPasswordVisible.Text : TxtNewPassword.Password;
-            var cf = _confirmNewPasswordVisible ? TxtConfirmPasswordVisible.Text : TxtConfirmPassword.Password;
-            _vm.NewPassword = np;
-            _vm.ConfirmNewPassword = cf;
+            var newPassword = _newPasswordVisible ? TxtNewPasswordVisible.Text : TxtNewPassword.Password;
+            var confirmPassword = _confirmNewPasswordVisible ? TxtConfirmPasswordVisible.Text : TxtConfirmPassword.Password;
+            _vm.NewPassword = newPassword;
+            _vm.ConfirmNewPassword = confirmPassword;
             // The mismatch hint is shown only once both fields have text, so an empty confirmation
             // field never shows it.
-            bool hasBoth = np.Length > 0 && cf.Length > 0;
+            bool hasBoth = newPassword.Length > 0 && confirmPassword.Length > 0;
             MismatchHint.Visibility = (hasBoth && !_vm.PasswordsMatch) ? Visibility.Visible : Visibility.Collapsed;
             BtnResetPassword.IsEnabled = _vm.IsResetFormValid;
         }
