@@ -357,8 +357,7 @@ namespace MELLEBEX.Pages
             _vm.Email    = TxtEmail.Text;
             // The two password boxes are kept identical, so reading whichever one is shown gives
             // the current value.
-            string pwd   = _passwordVisible ? TxtPasswordVisible.Text : TxtPassword.Password;
-            _vm.Password = pwd;
+            _vm.Password = _passwordVisible ? TxtPasswordVisible.Text : TxtPassword.Password;
             // ConfirmPassword is written only in sign-up mode.
             if (_vm.IsSignUpMode)
                 _vm.ConfirmPassword = _confirmPasswordVisible
