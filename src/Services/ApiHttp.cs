@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
@@ -32,7 +33,7 @@ public static class ApiHttp
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             var response = await base.SendAsync(request, cancellationToken).ConfigureAwait(false);
-            if ((int)response.StatusCode == 426)
+            if (response.StatusCode == HttpStatusCode.UpgradeRequired)
             {
                 var min = response.Headers.TryGetValues(MinimumVersionHeader, out var values) ? values.FirstOrDefault() : null;
                 ForceUpdateManager.Instance.OnUpgradeRequired(min);
