@@ -66,9 +66,9 @@ public sealed partial class AboutPage : Page
         }
         else
         {
-            var asm = Assembly.GetEntryAssembly()?.GetName().Version;
-            AppVersionLabel.Text = asm != null
-                ? $"V{asm.Major}.{asm.Minor}.{asm.Build}.{asm.Revision}"
+            var assemblyVersion = Assembly.GetEntryAssembly()?.GetName().Version;
+            AppVersionLabel.Text = assemblyVersion != null
+                ? $"V{assemblyVersion.Major}.{assemblyVersion.Minor}.{assemblyVersion.Build}.{assemblyVersion.Revision}"
                 : "V1.0.0.0";
         }
     }
@@ -200,8 +200,8 @@ public sealed partial class AboutPage : Page
     private string GetNetworkErrorMessage()
     {
         var message = _resourceLoader.GetString("NetworkErrorMessage");
-        // This literal is used when the resource lookup returns null or empty.
-        return !string.IsNullOrEmpty(message) ? message : "網路連線異常，請檢查您的網路連線後再試一次。";
+        // The default message is used when the resource lookup returns null or empty.
+        return !string.IsNullOrEmpty(message) ? message : NetworkHelper.DefaultNetworkErrorMessage;
     }
 
     private void StartAppUpdate(MainPage mainPage)
