@@ -17,7 +17,7 @@ public class ConfigTests
         int urlChanged = 0, intervalChanged = 0;
         Action onUrl = () => urlChanged++, onInterval = () => intervalChanged++;
         AppConfig.ApiBaseUrlChanged += onUrl;
-        AppConfig.AutoUploadIntervalDaysChanged += onInterval;
+        AppConfig.AutoUploadIntervalChanged += onInterval;
         try
         {
             AppConfig.SetApiBaseUrl("http://127.0.0.1:9/");
@@ -37,7 +37,7 @@ public class ConfigTests
         finally
         {
             AppConfig.ApiBaseUrlChanged -= onUrl;
-            AppConfig.AutoUploadIntervalDaysChanged -= onInterval;
+            AppConfig.AutoUploadIntervalChanged -= onInterval;
             AppConfig.SetApiBaseUrl(previousUrl);
         }
     }

@@ -366,7 +366,7 @@ namespace MELLEBEX.Pages
             DebugPage.DeviceCheckChanged += (_, _) =>
                 DispatcherQueue.TryEnqueue(RefreshNavDeviceBlock);
 
-            AppConfig.AutoUploadIntervalDaysChanged += () =>
+            AppConfig.AutoUploadIntervalChanged += () =>
                 DispatcherQueue.TryEnqueue(async () => await CheckAutoUploadDueAsync());
 
             // A link that exists at startup counts as ready without a handshake. With USB mounted,

@@ -24,7 +24,7 @@ public static class AppConfig
     public static event Action? ApiBaseUrlChanged;
 
     /// <summary>Raised after SetAutoUploadInterval persisted a new interval.</summary>
-    public static event Action? AutoUploadIntervalDaysChanged;
+    public static event Action? AutoUploadIntervalChanged;
 
     // ── Server ───────────────────────────────────────────────────────
     /// <summary>The account and firmware server, without a trailing slash.</summary>
@@ -77,7 +77,7 @@ public static class AppConfig
     {
         Set("auto_upload_interval_days", days.ToString(CultureInfo.InvariantCulture));
         Set("auto_upload_interval_minutes", minutes.ToString(CultureInfo.InvariantCulture));
-        AutoUploadIntervalDaysChanged?.Invoke();
+        AutoUploadIntervalChanged?.Invoke();
     }
 
     /// <summary>null = never uploaded.</summary>
