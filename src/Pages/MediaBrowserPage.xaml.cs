@@ -444,11 +444,10 @@ namespace MELLEBEX.Pages
             };
 
             // Kick off async thumbnail decode
-            bool isVideo = item.IsVideo;
             // Fire-and-forget: the cell is returned before its thumbnail loads. The token is read
             // now, so a later CancelPendingThumbnailLoads stops the loads of cells built before
             // it.
-            LoadThumbnailAsync(item.FilePath, isVideo, brush, circle, root, _thumbnailLoadCts.Token);
+            LoadThumbnailAsync(item.FilePath, item.IsVideo, brush, circle, root, _thumbnailLoadCts.Token);
 
             // Check if this item is selected
             var initVisibility = _vm!.IsSelected(item.FilePath) ? Visibility.Visible : Visibility.Collapsed;
@@ -833,7 +832,7 @@ namespace MELLEBEX.Pages
         async Task LoadThumbnailAsync(string filePath, bool isVideo, ImageBrush brush, Ellipse circle, UIElement cellRoot, CancellationToken cancellationToken)
         {
             // Checked before the cache so a known wrong-size file is removed again whenever its
-            // cell is rebuilt. The set is never cleared in the shown code, so a path stays
+            // cell is rebuilt. The set is never cleared, so a path stays
             // excluded for the life of the page.
             if (_invalidSizeFiles.Contains(filePath))
             {
@@ -868,9 +867,9 @@ namespace MELLEBEX.Pages
 
                 // The cache is checked again after the wait, because another load of the same path
                 // may have filled it while this one was queued for a slot.
-                if (_thumbnailCache.TryGetValue(filePath, out var ct1))
+                if (_thumbnailCache.TryGetValue(filePath, out var cachedAfterWait))
                 {
-                    brush.ImageSource = ct1;
+                    brush.ImageSource = cachedAfterWait;
                     circle.Fill = brush;
                     return;
                 }
@@ -1183,7 +1182,7 @@ namespace MELLEBEX.Pages
             {
                 // Over the limit, the view model is still called with an empty list, the same call
                 // the cancelled-picker path makes.
-                if (IsOverPhotoLimitAndAlert(paths.Count)) { _ = _vm.HandleFileImportAsync([]); return; }
+                if (IsOverSectionLimitAndAlert(paths.Count)) { _ = _vm.HandleFileImportAsync([]); return; }
                 FindParentDashboard()?.HideSyncDoneToast();
                 // The import runs on the thread pool. View-model events raised from there reach
                 // the UI only through the TryEnqueue wrappers set up in OnNavigatedTo. The
@@ -1201,7 +1200,7 @@ namespace MELLEBEX.Pages
                 // Non-Photos sections always import a single item: the picker returns one path and
                 // the drop shape allows one. The limit is therefore checked for 1, and only
                 // paths[0] is used.
-                if (IsOverPhotoLimitAndAlert(1)) { _ = _vm.HandleFileImportAsync([]); return; }
+                if (IsOverSectionLimitAndAlert(1)) { _ = _vm.HandleFileImportAsync([]); return; }
                 var path = paths[0];
                 _ = Task.Run(async () =>
                 {
@@ -1334,8 +1333,7 @@ namespace MELLEBEX.Pages
                         _dragShapeTask = EvaluateDragShapeAsync(section, view);
                         _dragShapeView = view;
                     }
-                    var evalTask = _dragShapeTask;
-                    canAccept = await evalTask;
+                    canAccept = await _dragShapeTask;
                 }
                 if (canAccept)
                 {
@@ -1446,7 +1444,7 @@ namespace MELLEBEX.Pages
             // This is the drop-specific limit check, which uses the warning image. ImportPaths
             // repeats the check with the same count and the info alert, so a drop that passes here
             // passes there too.
-            if (IsOverPhotoLimitAndAlert(paths.Count, useWarningImage: true)) return;
+            if (IsOverSectionLimitAndAlert(paths.Count, useWarningImage: true)) return;
 
             ImportPaths(paths);
         }
@@ -1455,7 +1453,7 @@ namespace MELLEBEX.Pages
         /// useWarningImage only chooses between the warning and info alerts. The limit rule is the
         /// same for both.
         /// </summary>
-        bool IsOverPhotoLimitAndAlert(int selectedCount, bool useWarningImage = false)
+        bool IsOverSectionLimitAndAlert(int selectedCount, bool useWarningImage = false)
         {
             if (_vm == null) return false;
             var limit = GetSectionLimit(_vm.Section);
@@ -1560,7 +1558,7 @@ namespace MELLEBEX.Pages
             {
                 var ext = System.IO.Path.GetExtension(p).TrimStart('.').ToLowerInvariant();
                 var isVideo = new[] { "mp4", "mov", "avi", "mkv", "m4v", "wmv" }.Contains(ext);
-                return new MELLEBEX.Models.MediaPickerItem { IsVideo = isVideo, OriginalExtension = ext, FilePath = p };
+                return new MediaPickerItem { IsVideo = isVideo, OriginalExtension = ext, FilePath = p };
             }
 
             if (_vm.Section == SidebarItem.Photos)
@@ -1568,7 +1566,7 @@ namespace MELLEBEX.Pages
                 var paths = await Task.Run(() => Win32FileDialog.PickMultipleFiles(hwnd, filters));
                 if (paths.Count > 0)
                 {
-                    if (IsOverPhotoLimitAndAlert(paths.Count)) { _ = _vm.HandleMediaPickerItemsAsync([]); return; }
+                    if (IsOverSectionLimitAndAlert(paths.Count)) { _ = _vm.HandleMediaPickerItemsAsync([]); return; }
                     var dash = FindParentDashboard();
                     dash?.HideSyncDoneToast();
                     // The overlay is shown before the background work starts. It is hidden later
@@ -1608,11 +1606,11 @@ namespace MELLEBEX.Pages
         {
             if (_vm == null) return;
             var hwnd    = WindowNative.GetWindowHandle(App.MainWindow!);
-            var allExts = GetLocalizedString("MediaBrowser_FilterImagesVideos", "Images & Videos");
+            var bothLbl = GetLocalizedString("MediaBrowser_FilterImagesVideos", "Images & Videos");
             // Locating a source accepts every supported extension, whatever the section.
             var filters = new List<(string label, string ext)>
             {
-                (allExts, "*.jpg;*.jpeg;*.png;*.heic;*.bmp;*.webp;*.mp4;*.mov;*.avi;*.mkv;*.m4v;*.wmv")
+                (bothLbl, "*.jpg;*.jpeg;*.png;*.heic;*.bmp;*.webp;*.mp4;*.mov;*.avi;*.mkv;*.m4v;*.wmv")
             };
             var path = await Task.Run(() => Win32FileDialog.PickSingleFile(hwnd, filters));
             if (path != null)
@@ -1621,7 +1619,7 @@ namespace MELLEBEX.Pages
 
         List<(string label, string ext)> GetFileFilters(SidebarItem section, bool includeVideo)
         {
-            var allExts  = GetLocalizedString("MediaBrowser_FilterImagesVideos", "Images & Videos");
+            var bothLbl  = GetLocalizedString("MediaBrowser_FilterImagesVideos", "Images & Videos");
             var videoLbl = GetLocalizedString("MediaBrowser_FilterVideos", "Videos");
             var photoLbl = GetLocalizedString("MediaBrowser_FilterImages", "Images");
 
@@ -1633,7 +1631,7 @@ namespace MELLEBEX.Pages
                 },
                 SidebarItem.Background => new()
                 {
-                    (allExts, "*.jpg;*.jpeg;*.png;*.heic;*.bmp;*.mp4;*.mov;*.avi;*.mkv;*.m4v;*.wmv"),
+                    (bothLbl, "*.jpg;*.jpeg;*.png;*.heic;*.bmp;*.mp4;*.mov;*.avi;*.mkv;*.m4v;*.wmv"),
                     (photoLbl, "*.jpg;*.jpeg;*.png;*.heic;*.bmp"),
                     (videoLbl, "*.mp4;*.mov;*.avi;*.mkv;*.m4v;*.wmv")
                 },
