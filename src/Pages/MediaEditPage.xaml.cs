@@ -276,7 +276,7 @@ namespace MELLEBEX.Pages
         private bool _isDraggingHandle = false;
         private bool _wasPlayingBeforeDrag = false;
 
-        private void PanelTrim_SizeChanged(object sender, SizeChangedEventArgs e)
+        private void TrimContentGrid_SizeChanged(object sender, SizeChangedEventArgs e)
         {
             _trimTrackWidth = e.NewSize.Width;
             // Below two handle widths there is no room for a selection, so nothing is laid out.
@@ -448,7 +448,7 @@ namespace MELLEBEX.Pages
             // maps linearly onto the trim range. A narrowing resize can bring the handles closer
             // than the 3 px line; the span is then empty rather than reversed.
             var minX = _handleStartX + HandleW;
-            var maxX = Math.Max(minX, _handleEndX - 3);
+            var maxX = Math.Max(minX, _handleEndX - PlayheadLineW);
             _playheadX = Math.Clamp(_playheadX + e.Delta.Translation.X, minX, maxX);
 
             Microsoft.UI.Xaml.Controls.Canvas.SetLeft(PlayheadHitArea, _playheadX - PlayheadCenterOffset);
@@ -602,7 +602,7 @@ namespace MELLEBEX.Pages
             Microsoft.UI.Xaml.Controls.Canvas.SetTop(OverlayCanvas, 0);
 
             var maskBrush = new Microsoft.UI.Xaml.Media.SolidColorBrush(ColorHelper.FromArgb(140, 0, 0, 0));
-            void AddRect(double x, double y, double w, double l) { if (w <= 0 || l <= 0) return; var rect = new Microsoft.UI.Xaml.Shapes.Rectangle { Width = w, Height = l, Fill = maskBrush }; Microsoft.UI.Xaml.Controls.Canvas.SetLeft(rect, x); Microsoft.UI.Xaml.Controls.Canvas.SetTop(rect, y); OverlayCanvas.Children.Add(rect); }
+            void AddRect(double x, double y, double w, double h) { if (w <= 0 || h <= 0) return; var rect = new Microsoft.UI.Xaml.Shapes.Rectangle { Width = w, Height = h, Fill = maskBrush }; Microsoft.UI.Xaml.Controls.Canvas.SetLeft(rect, x); Microsoft.UI.Xaml.Controls.Canvas.SetTop(rect, y); OverlayCanvas.Children.Add(rect); }
             AddRect(0, 0, vW, circleY); AddRect(0, circleY + circleSize, vW, vH - circleY - circleSize); AddRect(0, circleY, circleX, circleSize); AddRect(circleX + circleSize, circleY, vW - circleX - circleSize, circleSize);
             var ring = new Microsoft.UI.Xaml.Shapes.Ellipse { Width = circleSize, Height = circleSize, Stroke = new Microsoft.UI.Xaml.Media.SolidColorBrush(ColorHelper.FromArgb(255, 255, 140, 0)), StrokeThickness = 3.0, Fill = new Microsoft.UI.Xaml.Media.SolidColorBrush(Microsoft.UI.Colors.Transparent) };
             Microsoft.UI.Xaml.Controls.Canvas.SetLeft(ring, circleX); Microsoft.UI.Xaml.Controls.Canvas.SetTop(ring, circleY); OverlayCanvas.Children.Add(ring);
@@ -787,8 +787,7 @@ namespace MELLEBEX.Pages
             for (int i = 0; i < WaveformBarCount; i++)
             {
                 double dist = Math.Abs(i - 30) / 30.0;
-                double amplitude = Math.Clamp((1 - dist * 0.35) * (0.3 + rnd.NextDouble() * 0.7), 0.1, 1.0) * 42;
-                double barH = amplitude;
+                double barH = Math.Clamp((1 - dist * 0.35) * (0.3 + rnd.NextDouble() * 0.7), 0.1, 1.0) * 42;
                 double yOff = (52 - barH) / 2.0;
                 double x = i * barPitch + barGap / 2;
                 var bar = new Microsoft.UI.Xaml.Shapes.Rectangle
