@@ -82,10 +82,10 @@ namespace MELLEBEX.Pages
         /// </summary>
         private void ReleaseMediaPlayer()
         {
-            var p = MediaPlayer.MediaPlayer; if (p == null) return;
+            var p = PlayerElement.MediaPlayer; if (p == null) return;
             p.Pause();
-            MediaPlayer.Source = null;
-            MediaPlayer.SetMediaPlayer(null);
+            PlayerElement.Source = null;
+            PlayerElement.SetMediaPlayer(null);
             p.Dispose();
         }
 
@@ -95,9 +95,9 @@ namespace MELLEBEX.Pages
         /// </summary>
         private void SwapMediaPlayer(Windows.Media.Playback.MediaPlayer newPlayer)
         {
-            var oldPlayer = MediaPlayer.MediaPlayer;
+            var oldPlayer = PlayerElement.MediaPlayer;
             if (oldPlayer != null) oldPlayer.Pause();
-            MediaPlayer.SetMediaPlayer(newPlayer);
+            PlayerElement.SetMediaPlayer(newPlayer);
             if (oldPlayer != null)
             {
                 oldPlayer.Source = null;
@@ -122,8 +122,8 @@ namespace MELLEBEX.Pages
                 ? Visibility.Visible
                 : Visibility.Collapsed;
             // Fall back if string missing from resources.
-            string dynEdit = _resourceLoader.GetString("MediaBrowser_Edit/Text");
-            TxtEditLabel.Text = string.IsNullOrEmpty(dynEdit) ? "Edit" : dynEdit;
+            string editLabel = _resourceLoader.GetString("MediaBrowser_Edit/Text");
+            TxtEditLabel.Text = string.IsNullOrEmpty(editLabel) ? "Edit" : editLabel;
 
             // At either end of the list the matching step button is disabled.
             BtnPrev.IsEnabled = _currentIndex > 0;
@@ -160,7 +160,7 @@ namespace MELLEBEX.Pages
                 {
                     // Events from a replaced player can still be queued; only the player currently
                     // in the element may touch the UI.
-                    if (MediaPlayer.MediaPlayer != p) return;
+                    if (PlayerElement.MediaPlayer != p) return;
                     var dur = p.PlaybackSession.NaturalDuration.TotalSeconds;
                     if (dur > 0)
                     {
@@ -175,7 +175,7 @@ namespace MELLEBEX.Pages
             player.MediaEnded += (p, _) =>
                 DispatcherQueue.TryEnqueue(() =>
                 {
-                    if (MediaPlayer.MediaPlayer != p) return;
+                    if (PlayerElement.MediaPlayer != p) return;
                     ImgPlayPause.Source = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage(new Uri("ms-appx:///Assets/play_normal.png"));
                 });
 
@@ -195,7 +195,7 @@ namespace MELLEBEX.Pages
             // pointer.
             if (_isScrubbing) return;
             // If the player was swapped, ignore stale events.
-            if (MediaPlayer.MediaPlayer?.PlaybackSession != session) return;
+            if (PlayerElement.MediaPlayer?.PlaybackSession != session) return;
 
             double pos = session.Position.TotalSeconds;
             // PositionChanged fires many times a second; reports within 0.05 s of the last one are
@@ -226,7 +226,7 @@ namespace MELLEBEX.Pages
 
         private void ScrubBar_PointerPressed(object sender, PointerRoutedEventArgs e)
         {
-            var p = MediaPlayer.MediaPlayer;
+            var p = PlayerElement.MediaPlayer;
             // Release resumes playback only if it was playing when the drag began.
             _wasPlayingBeforeScrub = p?.PlaybackSession?.PlaybackState == Windows.Media.Playback.MediaPlaybackState.Playing;
             if (_wasPlayingBeforeScrub) p?.Pause();
@@ -252,7 +252,7 @@ namespace MELLEBEX.Pages
             _isScrubbing = false;
             if (_wasPlayingBeforeScrub)
             {
-                MediaPlayer.MediaPlayer?.Play();
+                PlayerElement.MediaPlayer?.Play();
                 // Sets the icon at once instead of waiting for the next position report.
                 ImgPlayPause.Source = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage(new Uri("ms-appx:///Assets/pause_normal.png"));
             }
@@ -271,7 +271,7 @@ namespace MELLEBEX.Pages
 
         private void Seek(double seconds)
         {
-            var session = MediaPlayer.MediaPlayer?.PlaybackSession;
+            var session = PlayerElement.MediaPlayer?.PlaybackSession;
             if (session == null) return;
             double dur = session.NaturalDuration.TotalSeconds;
             // Clamped to [0, duration]. While duration is still 0 only the lower bound applies,
@@ -285,7 +285,7 @@ namespace MELLEBEX.Pages
 
         private void BtnPlayPause_Click(object sender, RoutedEventArgs e)
         {
-            var p = MediaPlayer.MediaPlayer;
+            var p = PlayerElement.MediaPlayer;
             var session = p?.PlaybackSession;
             if (p == null || session == null) return;
 
@@ -308,14 +308,14 @@ namespace MELLEBEX.Pages
 
         private void BtnRewind10_Click(object sender, RoutedEventArgs e)
         {
-            var session = MediaPlayer.MediaPlayer?.PlaybackSession;
+            var session = PlayerElement.MediaPlayer?.PlaybackSession;
             if (session == null) return;
             Seek(Math.Max(session.Position.TotalSeconds - 10, 0));
         }
 
         private void BtnForward10_Click(object sender, RoutedEventArgs e)
         {
-            var session = MediaPlayer.MediaPlayer?.PlaybackSession;
+            var session = PlayerElement.MediaPlayer?.PlaybackSession;
             if (session == null) return;
             double dur = session.NaturalDuration.TotalSeconds;
             // Stops 0.1 s short of the end, e.g. duration 30 and position 25 seek to 29.9.
@@ -338,7 +338,7 @@ namespace MELLEBEX.Pages
             var item = _allVideos[_currentIndex];
 
             // Pauses before the re-edit starts.
-            MediaPlayer.MediaPlayer?.Pause();
+            PlayerElement.MediaPlayer?.Pause();
 
             try
             {
