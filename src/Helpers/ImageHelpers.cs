@@ -103,8 +103,8 @@ internal static class ImageHelpers
         uint scaledH = (uint)MathF.Round(srcH * scale);
 
         // clamp crop origin so we never exceed the scaled image bounds
-        uint ox = (uint)Math.Clamp(Math.Round((double)(cr.X * scale)), 0d, scaledW > 360u ? scaledW - 360u : 0u);
-        uint oy = (uint)Math.Clamp(Math.Round((double)(cr.Y * scale)), 0d, scaledH > 360u ? scaledH - 360u : 0u);
+        uint ox = (uint)Math.Clamp(Math.Round(cr.X * scale), 0d, scaledW > 360u ? scaledW - 360u : 0u);
+        uint oy = (uint)Math.Clamp(Math.Round(cr.Y * scale), 0d, scaledH > 360u ? scaledH - 360u : 0u);
 
         return new BitmapTransform
         {
@@ -132,7 +132,7 @@ internal static class ImageHelpers
         // a quarter-turned photo (a portrait phone shot) gets the sides swapped; the buffer then
         // comes back upright, ScaledWidth pixels wide.
         bool quarterTurn = decoder.OrientedPixelWidth != decoder.PixelWidth;
-        var transformWithMode = new BitmapTransform
+        var scaleOnlyTransform = new BitmapTransform
         {
             ScaledWidth = quarterTurn ? transform.ScaledHeight : transform.ScaledWidth,
             ScaledHeight = quarterTurn ? transform.ScaledWidth : transform.ScaledHeight,
@@ -140,7 +140,7 @@ internal static class ImageHelpers
         var pixelData = await decoder.GetPixelDataAsync(
             BitmapPixelFormat.Bgra8,
             BitmapAlphaMode.Premultiplied,
-            transformWithMode,
+            scaleOnlyTransform,
             ExifOrientationMode.RespectExifOrientation,
             ColorManagementMode.ColorManageToSRgb);
 

@@ -47,8 +47,8 @@ public static class MjpegAviParser
     {
         try
         {
-            if (Helpers.FfmpegHelper.ProbeVideoFrameInfo(path, out double apiFps, out _) && apiFps > 0)
-                return apiFps;
+            if (Helpers.FfmpegHelper.ProbeVideoFrameInfo(path, out double probedFps, out _) && probedFps > 0)
+                return probedFps;
         }
         catch { }
         try

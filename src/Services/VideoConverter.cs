@@ -471,7 +471,7 @@ namespace MELLEBEX.Services
 
         /// <summary>
         /// The transform crops to target×target before the pixels are returned, so the buffer
-        /// passed to SetPixelData must match srcSide×srcSide×4 bytes. At 368 that is 541,696 bytes.
+        /// passed to SetPixelData must match targetSide×targetSide×4 bytes. At 368 that is 541,696 bytes.
         /// </summary>
         private static async Task<byte[]> TransformAndEncodeJpegAsync(
             Windows.Graphics.Imaging.BitmapDecoder decoder,
@@ -486,7 +486,7 @@ namespace MELLEBEX.Services
                 Windows.Graphics.Imaging.ExifOrientationMode.RespectExifOrientation,
                 Windows.Graphics.Imaging.ColorManagementMode.ColorManageToSRgb);
 
-            uint srcSide = (uint)targetSize;
+            uint targetSide = (uint)targetSize;
 
             // Encode Bgra8 pixel data to JPEG via WinRT JpegEncoderId.
             using var encodeStream = new Windows.Storage.Streams.InMemoryRandomAccessStream();
@@ -503,7 +503,7 @@ namespace MELLEBEX.Services
                 encoder.SetPixelData(
                     Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8,
                     Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied,
-                    srcSide, srcSide,
+                    targetSide, targetSide,
                     96.0, 96.0,
                     provider.DetachPixelData());
                 await encoder.FlushAsync();
