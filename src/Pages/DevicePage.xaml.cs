@@ -318,7 +318,7 @@ namespace MELLEBEX.Pages
         {
             var networkError = _resourceLoader.GetString("NetworkErrorMessage");
             // The fallback text is used when the resource lookup returns null or empty.
-            return !string.IsNullOrEmpty(networkError) ? networkError : "網路連線異常，請檢查您的網路連線後再試一次。";
+            return !string.IsNullOrEmpty(networkError) ? networkError : NetworkHelper.DefaultNetworkErrorMessage;
         }
 
         private async Task RunUpdateAndMarkResolvedAsync(MainPage mainPage)

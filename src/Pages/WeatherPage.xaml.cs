@@ -594,7 +594,7 @@ namespace MELLEBEX.Pages
         private string GetNetworkErrorMessage()
         {
             var msg = _resourceLoader.GetString("NetworkErrorMessage");
-            return string.IsNullOrEmpty(msg) ? "網路連線異常，請檢查您的網路連線後再試一次。" : msg;
+            return string.IsNullOrEmpty(msg) ? NetworkHelper.DefaultNetworkErrorMessage : msg;
         }
 
         private void BtnDelete_Click(object sender, RoutedEventArgs e)
